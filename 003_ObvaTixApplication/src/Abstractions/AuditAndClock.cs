@@ -1,0 +1,43 @@
+namespace ObvaTix.Application.Abstractions;
+
+/// <summary>
+/// Record takes no token and returns nothing, while RecordNowAsync writes at once and defaults
+/// succeeded to false, unlike Record.
+/// </summary>
+public interface IAuditLog
+{
+    /// <summary>
+    /// Record one event. <paramref name="summary"/> is human-readable (never a raw stack
+    /// trace); <paramref name="details"/> is the machine-readable structured payload.
+    /// </summary>
+    void Record(
+        string action,
+        string entityType,
+        object? entityId,
+        string summary,
+        object? details = null,
+        bool succeeded = true);
+
+    /// <summary>
+    /// Write one event immediately and return once it is written. Requests that carry no user
+    /// supply a <paramref name="userNameOverride"/>.
+    /// </summary>
+    Task RecordNowAsync(
+        string action,
+        string entityType,
+        object? entityId,
+        string summary,
+        object? details = null,
+        bool succeeded = false,
+        string? userNameOverride = null,
+        CancellationToken cancellationToken = default);
+}
+
+/// <summary>Wall clock, so expiry behaviour is testable.</summary>
+public interface IClock
+{
+    /// <summary>
+    /// Use this rather than DateTime.Now so tests can fix the time.
+    /// </summary>
+    DateTime UtcNow { get; }
+}
