@@ -31,7 +31,10 @@ public enum FieldType
     Radio = 7,
 
     /// <summary>Several values among the field's options (';'-separated).</summary>
-    List = 5
+    List = 5,
+
+    /// <summary>Free text over several lines.</summary>
+    TextArea = 9
 }
 
 /// <summary>
