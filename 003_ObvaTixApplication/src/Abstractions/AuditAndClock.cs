@@ -2,35 +2,35 @@ namespace ObvaTix.Application.Abstractions;
 
 /// <summary>
 /// Record takes no token and returns nothing, while RecordNowAsync writes at once and defaults
-/// succeeded to false, unlike Record.
+/// success to false, unlike Record.
 /// </summary>
 public interface IAuditLog
 {
     /// <summary>
-    /// Record one event. <paramref name="summary"/> is human-readable (never a raw stack
-    /// trace); <paramref name="details"/> is the machine-readable structured payload.
+    /// Record one event. <paramref name="detail"/> is human-readable (never a raw stack
+    /// trace); <paramref name="metadata"/> is the machine-readable structured payload.
     /// </summary>
     void Record(
         string action,
         string entityType,
         object? entityId,
-        string summary,
-        object? details = null,
-        bool succeeded = true);
+        string detail,
+        object? metadata = null,
+        bool success = true);
 
     /// <summary>
     /// Write one event immediately and return once it is written. Requests that carry no user
-    /// supply a <paramref name="userNameOverride"/>.
+    /// supply a <paramref name="targetLabel"/>.
     /// </summary>
     Task RecordNowAsync(
         string action,
         string entityType,
         object? entityId,
-        string summary,
-        object? details = null,
-        bool succeeded = false,
-        string? userNameOverride = null,
-        CancellationToken cancellationToken = default);
+        string detail,
+        object? metadata = null,
+        bool success = false,
+        string? targetLabel = null,
+        CancellationToken ct = default);
 }
 
 /// <summary>Wall clock, so expiry behaviour is testable.</summary>

@@ -1,10 +1,6 @@
 using System.Text.Json;
-using ObvaTix.Application.AppErrors;
-using ObvaTix.Application.Placements;
-using ObvaTix.Domain.Boxes;
-using ObvaTix.Domain.Fields;
 using Microsoft.EntityFrameworkCore;
-using SecurityTickets = ObvaTix.Domain.Security.Tickets;
+using SecurityTickets = ObvaTix.Application.Samples;
 
 namespace ObvaTix.Application.Samples;
 

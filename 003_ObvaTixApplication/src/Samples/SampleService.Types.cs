@@ -1,8 +1,7 @@
 using System.Text.Json;
-using ObvaTix.Application.AppErrors;
 using ObvaTix.Domain.Audit;
 using Microsoft.EntityFrameworkCore;
-using SecurityTickets = ObvaTix.Domain.Security.Tickets;
+using SecurityTickets = ObvaTix.Application.Samples;
 
 namespace ObvaTix.Application.Samples;
 

@@ -335,7 +335,7 @@ public sealed class SampleService
             // The movement is written first, while the placement still names its box and position,
             // so the history records where the sample was.
             _db.SampleMovements.Add(new SampleMovement(sample.Id, MovementKind.Deleted, placement.BoxId, placement.Position,
-                _locations.DescribeText(placement.BoxId, placement.Position), userId: _currentUser.UserId, occurredUtc: now));
+                _locations.DescribeText(placement.BoxId, placement.Position), null, null, null, userId: _currentUser.UserId, occurredUtc: now));
             sample.RemovePlacement(placement);
             _db.SamplePlacements.Remove(placement);
         }
@@ -403,7 +403,7 @@ public sealed class SampleService
         foreach (var placement in placements)
         {
             _db.SampleMovements.Add(new SampleMovement(placement.SampleId, MovementKind.Removed, placement.BoxId, placement.Position,
-                _locations.DescribeText(placement.BoxId, placement.Position), userId: _currentUser.UserId, occurredUtc: now));
+                _locations.DescribeText(placement.BoxId, placement.Position), null, null, null, userId: _currentUser.UserId, occurredUtc: now));
             _db.SamplePlacements.Remove(placement);
         }
 
@@ -713,7 +713,7 @@ public sealed class SampleService
 
     /// <summary>Validates and applies the supplied custom field values. IDs of fields that do not
     /// belong to the type — whether it is an error in the client or maliciousness — are rejected.</summary>
-    private Error? ApplyFields(Sample sample, SampleType type, IReadOnlyDictionary<Guid, string?>? values, bool isNew)
+    internal Error? ApplyFields(Sample sample, SampleType type, IReadOnlyDictionary<Guid, string?>? values, bool isNew)
     {
         var supplied = values ?? new Dictionary<Guid, string?>();
         var errors = new Dictionary<string, string[]>();
@@ -839,7 +839,7 @@ public sealed class SampleService
     private static string SafeLabel(int position, BoxType type, Box box) =>
         position < 0 ? position.ToString(CultureInfo.InvariantCulture) : BoxPositionFormatter.Format(position, type.Columns, box.Scheme);
 
-    private async Task<long> NextSampleNumberAsync(CancellationToken ct)
+    internal async Task<long> NextSampleNumberAsync(CancellationToken ct)
     {
         var max = await _db.Samples.MaxAsync(s => (long?)s.SampleNumber, ct) ?? 0;
         // Staged but unsaved numbers inside the same transaction are counted too.

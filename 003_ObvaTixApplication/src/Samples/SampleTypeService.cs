@@ -197,7 +197,7 @@ public sealed class SampleTypeService
         // Text or Textarea. A field with no values can change freely. The value query runs only
         // when the type actually differs.
         if (typeChanged && await _db.SampleFieldValues.AnyAsync(v => v.FieldDefinitionId == fieldId, ct)
-            && request.FieldType is not (FieldType.Text or FieldType.Textarea)
+            && request.FieldType is not (FieldType.Text or FieldType.TextArea)
             && !Access.IsAdmin(_currentUser))
         {
             return Error.Conflict("field.type_change_in_use",

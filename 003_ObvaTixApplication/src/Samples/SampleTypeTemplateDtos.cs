@@ -1,5 +1,3 @@
-using ObvaTix.Domain.Entities;
-
 namespace ObvaTix.Application.Samples;
 
 /// <summary>

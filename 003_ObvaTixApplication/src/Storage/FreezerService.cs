@@ -235,10 +235,10 @@ public sealed class FreezerService
             // Release within the deletion transaction, so every placement
             // removed here is still accounted for by its own history row.
             DateTime now = this.clock.UtcNow;
-            // Each placement gets a DeletedFromFreezer movement, described from the primed cache
+            // Each placement gets an Evicted movement, described from the primed cache
             // while its box still exists.
             foreach (SamplePlacement placement in placements) {
-                this.db.SampleMovements.Add(new SampleMovement(placement.SampleId, MovementKind.DeletedFromFreezer,
+                this.db.SampleMovements.Add(new SampleMovement(placement.SampleId, MovementKind.Evicted,
                     placement.BoxId, placement.Position, this.locations.DescribeText(placement.BoxId, placement.Position),
                     null, null, null, this.currentUser.UserId, now, $"Freezer '{freezer.Name}' deleted."));
                 this.db.SamplePlacements.Remove(placement);

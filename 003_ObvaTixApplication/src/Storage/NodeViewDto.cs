@@ -1,4 +1,3 @@
-using ObvaTix.Domain.Enums;
 using System.Collections.Generic;
 
 namespace ObvaTix.Application.Storage;

@@ -1,5 +1,3 @@
-using ObvaTix.Domain.Enums;
-
 namespace ObvaTix.Application.Storage;
 
 /// <summary>

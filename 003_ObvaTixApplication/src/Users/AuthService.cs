@@ -84,7 +84,7 @@ public sealed class AuthService
         }
 
         var check = _passwords.Verify(user, request.Password);
-        if (check == PasswordCheck.Failure)
+        if (check == PasswordCheck.Failed)
         {
             // El bloqueo es configurable (SecurityOptions.LockoutMinutes). Desactivado (0), solo se reinicia
             // el contador, y el intento erróneo queda en el registro de auditoría. El hash sigue siendo lento
@@ -114,9 +114,9 @@ public sealed class AuthService
 
         if (check == PasswordCheck.SuccessRehashNeeded)
         {
-            // Captured before the upgrade, which replaces the stored format with Argon2id.
-            var wasLegacy = user.PasswordFormat == PasswordHashFormat.Pbkdf2HmacSha512;
-            user.UpgradePasswordHash(_passwords.Hash(request.Password), PasswordHashFormat.Argon2id);
+            // Captured before the upgrade, which replaces the stored format with Identity.
+            var wasLegacy = user.PasswordFormat == PasswordHashFormat.LegacyMd5Wrapped;
+            user.UpgradePasswordHash(_passwords.Hash(request.Password), PasswordHashFormat.Identity);
             if (wasLegacy)
             {
                 // Las credenciales heredadas no caducaban: una cuenta migrada puede seguir con la contraseña
@@ -154,7 +154,7 @@ public sealed class AuthService
         }
 
         // A null current password is verified as empty, which fails, rather than throwing.
-        if (_passwords.Verify(user, request.CurrentPassword ?? string.Empty) == PasswordCheck.Failure)
+        if (_passwords.Verify(user, request.CurrentPassword ?? string.Empty) == PasswordCheck.Failed)
         {
             await _audit.RecordNowAsync("auth.password_change_failed", nameof(User), user.Id, detail: "Current password is incorrect.",
                 success: false, ct: ct);
@@ -175,7 +175,7 @@ public sealed class AuthService
 
         // The returned SecurityStamp is read after SetPassword, so the caller gets the value
         // stored with the new password.
-        user.SetPassword(_passwords.Hash(request.NewPassword), PasswordHashFormat.Argon2id, mustChangePassword: false, at: _clock.UtcNow);
+        user.SetPassword(_passwords.Hash(request.NewPassword), PasswordHashFormat.Identity, mustChangePassword: false, at: _clock.UtcNow);
         _audit.Record("auth.password_changed", nameof(User), user.Id, "Password changed by its owner.", null, true);
         await _db.SaveChangesAsync(ct);
 
@@ -221,7 +221,7 @@ public sealed class AuthService
 
         // Recovery also re-enables the account, so a disabled administrator becomes usable again.
         admin.Activate();
-        admin.SetPassword(_passwords.Hash(request.NewPassword), PasswordHashFormat.Argon2id,
+        admin.SetPassword(_passwords.Hash(request.NewPassword), PasswordHashFormat.Identity,
             mustChangePassword: false, at: _clock.UtcNow);
         _audit.Record("auth.password_recovered", nameof(User), admin.Id, "Built-in administrator password recovered with the private code.", null, true);
         await _db.SaveChangesAsync(ct);

@@ -22,21 +22,21 @@ public sealed class AuditLog(
     /// Only staged: nothing is written until the caller saves, so the event is kept or lost with
     /// the caller's own changes.
     /// </summary>
-    public void Record(string action, string entityType, object? entityId, string summary, object? details = null, bool succeeded = true)
-        => db.AuditEvents.Add(Create(action, entityType, entityId, summary, details, succeeded, null));
+    public void Record(string action, string entityType, object? entityId, string detail, object? metadata = null, bool success = true)
+        => db.AuditEvents.Add(Create(action, entityType, entityId, detail, metadata, success, null));
 
     /// <summary>See <see cref="IAuditLog.RecordNowAsync"/>: its own scoped context, saved at once.</summary>
-    public async Task RecordNowAsync(string action, string entityType, object? entityId, string summary,
-        object? details = null, bool succeeded = false, string? userNameOverride = null, CancellationToken cancellationToken = default)
+    public async Task RecordNowAsync(string action, string entityType, object? entityId, string detail,
+        object? metadata = null, bool success = false, string? targetLabel = null, CancellationToken ct = default)
     {
         // The event is built before the new scope, so user and time come from the caller's scope.
-        var auditEvent = Create(action, entityType, entityId, summary, details, succeeded, userNameOverride);
+        var auditEvent = Create(action, entityType, entityId, detail, metadata, success, targetLabel);
         // A separate context keeps this event even when the caller's context is never saved or its
         // save fails.
         await using var scope = scopeFactory.CreateAsyncScope();
         var freshContext = scope.ServiceProvider.GetRequiredService<ObvaTixDbContext>();
         freshContext.AuditEvents.Add(auditEvent);
-        await freshContext.SaveChangesAsync(cancellationToken);
+        await freshContext.SaveChangesAsync(ct);
     }
 
     private AuditEvent Create(string action, string entityType, object? entityId, string summary,

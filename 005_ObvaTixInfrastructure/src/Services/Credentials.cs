@@ -38,7 +38,7 @@ public sealed class PasswordService : IPasswordService
     /// The Identity hasher does not use the user in the hash, so one placeholder serves every new
     /// hash.
     /// </summary>
-    private static readonly User DummyUser = User.Create("dummy-user", UserRole.User, "x", PasswordHashFormat.Pbkdf2, true, false);
+    private static readonly User DummyUser = User.Create("dummy-user", UserRole.User, "x", PasswordHashFormat.Identity, true, false);
     private readonly PasswordHasher<User> _hasher;
     private readonly string _dummyHash;
 
@@ -58,14 +58,14 @@ public sealed class PasswordService : IPasswordService
     public PasswordCheck Verify(User user, string password)
     {
         ArgumentNullException.ThrowIfNull(user);
-        // WebMd5 records hold a hash of the MD5 hex, so the password is converted first.
-        var subject = user.PasswordFormat == PasswordHashFormat.WebMd5 ? LegacyMd5Hex(password) : password;
+        // LegacyMd5Wrapped records hold a hash of the MD5 hex, so the password is converted first.
+        var subject = user.PasswordFormat == PasswordHashFormat.LegacyMd5Wrapped ? LegacyMd5Hex(password) : password;
         return _hasher.VerifyHashedPassword(user, user.PasswordHash, subject) switch
         {
-            PasswordVerificationResult.Success => user.PasswordFormat == PasswordHashFormat.WebMd5
-                ? PasswordCheck.SucceededUpgradeRequired
-                : PasswordCheck.Succeeded,
-            PasswordVerificationResult.SuccessRehashNeeded => PasswordCheck.SucceededUpgradeRequired,
+            PasswordVerificationResult.Success => user.PasswordFormat == PasswordHashFormat.LegacyMd5Wrapped
+                ? PasswordCheck.SuccessRehashNeeded
+                : PasswordCheck.Success,
+            PasswordVerificationResult.SuccessRehashNeeded => PasswordCheck.SuccessRehashNeeded,
             _ => PasswordCheck.Failed,
         };
     }
