@@ -13,4 +13,5 @@ public enum BackupKind
     PreReset,
     Uploaded,
     Scheduled,
+    EndOfSession,
 }

@@ -15,7 +15,7 @@ public interface IBackupService
 
     Task<IReadOnlyList<BackupInfo>> ListAsync(CancellationToken ct);
 
-    Stream OpenRead(string fileName);
+    Stream? OpenRead(string fileName);
 
     Task<BackupValidation> ValidateFileAsync(string fullPath, CancellationToken ct);
 
@@ -23,7 +23,7 @@ public interface IBackupService
     /// maxBytes caps the size of the upload; the result carries both the stored archive and its
     /// validation outcome.
     /// </summary>
-    Task<(BackupInfo Info, BackupValidation Validation)> StoreUploadAsync(
+    Task<(BackupInfo? Backup, BackupValidation Validation)> StoreUploadAsync(
         Stream content, long maxBytes, string? createdBy, CancellationToken ct);
 
     Task RestoreAsync(string fileName, CancellationToken ct);

@@ -16,8 +16,8 @@ public sealed class PdfLabelRenderer : ILabelRenderer
     public byte[] RenderPdf(PrinterProfile profile, IReadOnlyList<LabelData> labels)
     {
         ArgumentNullException.ThrowIfNull(profile);
-        var width = profile.LabelWidthMm * PointsPerMm;
-        var height = profile.LabelHeightMm * PointsPerMm;
+        var width = (double)profile.LabelWidthMm * PointsPerMm;
+        var height = (double)profile.LabelHeightMm * PointsPerMm;
         // An empty label list still yields a one-page document with a placeholder, so the output
         // is always a valid PDF with at least one page.
         var documentLabels = labels.Count > 0 ? labels : [new LabelData(0, "(no labels)")];

@@ -42,10 +42,10 @@ public sealed class SampleTypeTemplateProvider : ISampleTypeTemplateProvider
                     f.Name,
                     Enum.IsDefined(typeof(FieldType), f.FieldType) ? (FieldType)f.FieldType : FieldType.Text,
                     string.IsNullOrWhiteSpace(f.Values) ? null : f.Values.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
-                    Unit: null,
-                    Required: false,
-                    ShowInListing: true))
-                .Select(f => f.FieldType is FieldType.Select or FieldType.SelectMultiple or FieldType.Radio && (f.Options is null || f.Options.Count == 0)
+                    DefaultValue: null,
+                    IsRequired: false,
+                    IsActive: true))
+                .Select(f => f.FieldType is FieldType.Choice or FieldType.List or FieldType.Radio && (f.Options is null || f.Options.Count == 0)
                     ? f with { FieldType = FieldType.Text, Options = null }
                     : f)
                 .ToList()))

@@ -313,7 +313,7 @@ public sealed partial class SqliteBackupService(
             File.Move(tempPath, finalPath);
             FileInfo info = new(finalPath);
             BackupInfo manifest = new(
-                fileName, BackupKind.Scheduled, now, createdBy, info.Length,
+                fileName, BackupKind.Uploaded, now, createdBy, info.Length,
                 await HashAsync(finalPath, ct), validation.SchemaVersion);
             await File.WriteAllTextAsync(
                 ManifestPath(finalPath),
