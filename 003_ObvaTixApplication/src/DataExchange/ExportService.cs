@@ -1,12 +1,7 @@
 using System.Globalization;
-using System.Linq.Expressions;
-using System.Text;
 using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
-using ObvaTix.Application.SampleTypes;
-using ObvaTix.Application.Samples;
 using ObvaTix.Application.Storage;
-using ObvaTix.Domain.Common;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
 using ObvaTix.Domain.Users;
@@ -34,79 +29,74 @@ public sealed class ExportService
 
     public async Task<Result<FileResultDto>> ExportSamplesAsync(ExportRequest request, CancellationToken ct)
     {
-        var type = await db.SampleTypes.SingleOrDefaultAsync(t => t.Id == request.SampleTypeId, ct);
+        var type = await db.SampleTypes.AsNoTracking().Include(t => t.Fields).SingleOrDefaultAsync(t => t.Id == request.SampleTypeId, ct);
         if (type is null)
-            return Result<FileResultDto>.Fail(SampleTypeErrors.NotFound, "The sample type does not exist locally.");
+            return Error.NotFound("sampleType", request.SampleTypeId);
 
-        // Owner-scoped types export only the current user's samples; any other scope reads the
-        // shared inventory owned by the system owner.
-        Guid ownerId = type.Scope == AccessScope.Owner ? currentUser.UserId : SharedInventory.SystemOwnerId;
-
-        // If the user row is missing, the style is null and the export falls back to the
-        // international date format.
-        var style = await db.Set<User>().Where(u => u.Id == currentUser.UserId).Select(u => (DateFormatStyle?)u.DateFormat).SingleOrDefaultAsync(ct);
-        var options = CsvExport.OptionsFor(style ?? DateFormatStyle.International);
+        // Without a style in the request the user's own preference applies; with no preference
+        // row either, the export falls back to the ISO date format.
+        var style = request.DateFormat ?? await db.UserPreferences.AsNoTracking().Where(p => p.UserId == currentUser.UserId).Select(p => (DateFormatStyle?)p.DateFormat).SingleOrDefaultAsync(ct) ?? DateFormatStyle.Iso;
         // Custom field columns are ordered by display order, then name, so the header and every
         // row use the same column order.
-        IReadOnlyList<SampleFieldDefinition> fields = (await db.Set<SampleFieldDefinition>().Where(f => f.SampleTypeId == type.Id).ToListAsync(ct))
-            .OrderBy(f => f.DisplayOrder).ThenBy(f => f.Name).ToList();
-        bool byCode = SampleGridHelpers.ByCodeable(fields);
-        // Field texts are loaded only when the fields can be exported by code; otherwise the
-        // lookup stays empty.
-        var textById = byCode ? await SampleGridHelpers.LoadFieldTextsAsync(db, fields, ct) : new Dictionary<Guid, string>();
+        IReadOnlyList<SampleFieldDefinition> fields = request.IncludeFields
+            ? type.Fields.OrderBy(f => f.DisplayOrder).ThenBy(f => f.Name).ToList()
+            : [];
 
+        var query = db.Samples.AsNoTracking().Include(s => s.FieldValues).Include(s => s.Placements)
+            .Where(s => s.SampleTypeId == type.Id && s.DeletedUtc == null);
+        if (request.OwnerId is { } owner)
+            query = query.Where(s => s.OwnerId == owner);
+        if (request.NotInFreezer)
+            query = query.Where(s => !db.SamplePlacements.Any(p => p.SampleId == s.Id));
         // Storage columns cover every freezer, unless a single freezer is selected.
-        System.Nullable<Guid> onlyFreezer = null;
-        // Narrowing applies only to a single freezer selection without sub-freezers on a page.
-        if (request is { Page: { } page, StorageMode: StorageMode.FreezerSelection, SelectedFreezerId: { } selected, IncludeSubFreezers: false })
+        if (request.FreezerId is { } freezerId)
+            query = query.Where(s => db.SamplePlacements.Any(p => p.SampleId == s.Id && db.Boxes.Any(b => b.Id == p.BoxId && b.FreezerId == freezerId)));
+        // Ordered by sample number, so the file row order is stable between runs.
+        var samples = await query.OrderBy(s => s.SampleNumber).ToListAsync(ct);
+        await locations.PrimeAsync(samples.SelectMany(s => s.Placements).Select(p => p.BoxId), ct);
+
+        var csv = new CsvWriter(request.Format == ExportFormat.Tsv ? '\t' : ',', true);
+        if (request.IncludeHeaders)
+            csv.Row([
+                "name", "description", "barcode",
+                .. request.IncludeMetadata ? new[] { "sample number", "owner", "created (UTC)" } : [],
+                .. request.IncludePositions ? ImportService.PositionColumns : [],
+                .. fields.Select(f => f.Name)
+            ]);
+
+        var ownerIds = samples.Select(s => s.OwnerId).Distinct().ToList();
+        var owners = request.IncludeMetadata
+            ? await db.Users.AsNoTracking().Where(u => ownerIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.UserName, ct)
+            : [];
+        foreach (var s in samples)
         {
-            var leaves = await BoxGridSource.ResolvePageLeavesAsync(db, page, includeSubFreezers: false, ct);
-            // The filter is used only when every leaf on the page belongs to one freezer;
-            // otherwise placements from all freezers are kept.
-            if (leaves.Select(l => l.FreezerId).Distinct().Count() == 1) onlyFreezer = selected;
+            // Placements are sorted by placement time, then box, then position, so the first is
+            // the earliest placement of the sample (in the selected freezer, when there is one).
+            var placement = s.Placements.Where(p => request.FreezerId is null || locations.GetBox(p.BoxId)?.FreezerId == request.FreezerId)
+                .OrderBy(p => p.PlacedUtc).ThenBy(p => p.BoxId).ThenBy(p => p.Position).FirstOrDefault();
+            // The custom fields of a private sample stay empty for those not allowed to see them.
+            var seeFields = Access.CanSeeFields(currentUser, s.OwnerId, s.IsPrivate);
+            csv.Row([
+                s.Name, s.Description, s.Barcode,
+                .. request.IncludeMetadata
+                    ? new[] { s.SampleNumber.ToString(CultureInfo.InvariantCulture), owners.GetValueOrDefault(s.OwnerId), s.CreatedUtc.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) }
+                    : [],
+                .. request.IncludePositions ? PositionCells(placement, request.Scheme) : [],
+                .. fields.Select(f => seeFields ? FieldText(f, s.GetFieldValue(f.Id), style) : null)
+            ]);
         }
 
-        var csv = new StringBuilder(options.HeaderPrefix(CsvExport.ExportLabel(fields, options)));
-        csv.Append(options.ToLine([.. SampleColumns.Fixed(), .. fields.Select(f => f.Name)]));
-        // Sample ids are read in SQL-sized batches, ordered by SampleUid, so the file row order is
-        // stable between runs.
-        foreach (var ids in BoxPaging.Chunk(
-            db.Set<Sample>().Where(s => s.SampleTypeId == type.Id && s.OwnerUserId == ownerId).OrderBy(s => s.SampleUid)
-                .Select(s => s.Id), BoxPaging.SqlBatchSize))
-        {
-            var samples = await db.Set<Sample>().Where(s => ids.Contains(s.Id)).ToListAsync(ct);
-            var placements = await db.Set<SamplePlacement>().Where(p => ids.Contains(p.SampleId)).ToListAsync(ct);
-            // Storage locations are read through the audit log, so each batch is recorded as a
-            // bulk-export access to sample storage data.
-            var storage = await StorageReadLog.ReadAsync(audit, currentUser.UserId, AccessedData.SampleStorageLocation, clock.UtcNow,
-                ObvaTix.Domain.Audit.UnifiedAuditAccess.BulkExport,
-                () => SensitiveReadReader.ReadSamplePlacementsAsync(
-                    db, ids, p => onlyFreezer is not { } f || locations.GetBox(p.BoxId)?.FreezerId == f, ct));
-            foreach (var sample in BoxPaging.Chunk(samples, 1000))
-            {
-                // Placements are sorted by placement time, then box, then position, so pls[0] is
-                // the earliest placement of the sample.
-                var placementsBySample = placements.GroupBy(p => p.SampleId)
-                    .ToDictionary(g => g.Key, g => g.OrderBy(p => p.PlacedUtc).ThenBy(p => p.BoxId).ThenBy(p => p.Position).ToList());
-                var placementsByBox = SampleGridHelpers.ChildrenByBox(storage);
-                foreach (var s in sample)
-                    csv.Append(options.ToLine([
-                        .. SampleColumns.Fixed((SampleDto?)null, s.SampleUid, SampleGridHelpers.FreezeThawCount(s), s.SubstanceId, s.Note,
-                            placementsBySample.TryGetValue(s.Id, out var pls) ? pls[0] : null, placementsBySample, placementsByBox,
-                            PositionCells, currentUser.UserId),
-                        .. SampleColumns.CustomFields(fields, s.FieldValues, s.OwnerUserId, byCode, textById)
-                    ]));
-                // The buffer is flushed once it grows large, which keeps memory bounded on big
-                // exports.
-                await csv.FlushWhenLargeAsync(options, ct);
-            }
-        }
-
-        var content = new CsvFileContent(csv, options.CsvEncoding);
-        var stamp = clock.UtcNow.ToString(options.FileTimestampPattern, options.Culture);
-        var path = Path.Combine(request.Directory, $"samples-{FileSafe(type.Name)}-{stamp}.csv");
-        return await content.WriteAsync(path, ct);
+        await audit.RecordNowAsync("samples.exported", "SampleType", type.Id, $"{samples.Count} sample(s) of '{type.Name}' exported.", success: true, ct: ct);
+        var stamp = clock.UtcNow.ToString("yyyyMMdd-HHmm", CultureInfo.InvariantCulture);
+        return new FileResultDto($"samples-{FileSafe(type.Name)}-{stamp}.{(request.Format == ExportFormat.Tsv ? "tsv" : "csv")}",
+            request.Format == ExportFormat.Tsv ? "text/tab-separated-values; charset=utf-8" : "text/csv; charset=utf-8", csv.ToUtf8WithBom());
     }
+
+    /// <summary>A stored value as written in the file: dates in the chosen style, anything else as stored.</summary>
+    private static string? FieldText(SampleFieldDefinition field, string? value, DateFormatStyle style) =>
+        field.FieldType == FieldType.Date && value is not null && SampleFieldDefinition.TryParseIsoDate(value, out var date)
+            ? date.ToString(Csv.DatePattern(style), CultureInfo.InvariantCulture)
+            : value;
 
     private IEnumerable<string?> PositionCells(SamplePlacement? placement, CoordinateScheme? scheme)
     {

@@ -211,7 +211,7 @@ public sealed partial class ImportService
 
         // A completed job keeps its status, but its staged file is still deleted. Cancelling an
         // already-cancelled or failed job only repeats the delete.
-        if (job.Status != ImportJobStatus.Completed)
+        if (job.Status != ImportJobStatus.Committed)
         {
             job.Cancel(_clock.UtcNow);
         }

@@ -6,7 +6,7 @@ using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
 using ObvaTix.Application.DataExchange;
 using ObvaTix.Application.Storage;
-using ObvaTix.Domain.Enums;
+using ObvaTix.Domain.DataImport;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
 using Microsoft.EntityFrameworkCore;

@@ -1,6 +1,5 @@
 using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
-using ObvaTix.Application.Mapping;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
 using ObvaTix.Domain.Users;
@@ -86,28 +85,32 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
         var occupants = await (from p in _db.SamplePlacements.AsNoTracking()
                                join s in _db.Samples.AsNoTracking() on p.SampleId equals s.Id
                                join t in _db.SampleTypes.AsNoTracking() on s.SampleTypeId equals t.Id
-                               select new Occupant(p.Id, p.BoxId, p.Position, p.PlacedById, p.PlacedUtc, s.Id, s.Number, s.Name, s.Description, s.Barcode, s.OwnerId, s.IsPrivate, s.SampleTypeId, t.Name, t.Icon)).ToListAsync(ct);
+                               select new Occupant(p.Id, p.BoxId, p.Position, p.PlacedById, p.PlacedUtc, s.Id, s.SampleNumber, s.Name, s.Description, s.Barcode, s.OwnerId, s.IsPrivate, s.SampleTypeId, t.Name, t.Icon)).ToListAsync(ct);
         var userIds = new List<Guid>();
         foreach (var o in occupants) foreach (var id in new[] { o.OwnerId, o.PlacedById }) if (!userIds.Contains(id)) userIds.Add(id);
         var me = _currentUser.UserId;
         var users = await _db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.UserName }).ToDictionaryAsync(u => u.Id, u => u.UserName, ct);
-        var isAdmin = _currentUser.HasRole("Admin");
-        var swatches = (await _db.SampleTypes.AsNoTracking().ToListAsync(ct)).Select(SampleTypeMapping.SwatchDto).ToDictionary(s => s.Id);
-        var canWrite = _currentUser.CanWrite;
+        var isAdmin = Access.IsAdmin(_currentUser);
+        var canWrite = Access.RequireWrite(_currentUser) is null;
+        // Freezer names and breadcrumbs come from the resolver; favourites are the caller's own.
+        await _locations.PrimeFreezersAsync(boxes.Select(b => b.FreezerId), ct);
+        var favorites = (await _db.Favorites.AsNoTracking().Where(f => f.UserId == me).Select(f => f.BoxId).ToListAsync(ct)).ToHashSet();
         var result = new List<BoxDto>();
         foreach (var box in boxes)
         {
             var type = await _db.BoxTypes.AsNoTracking().FirstAsync(t => t.Id == box.BoxTypeId, ct);
-            var levels = type.LevelValues.Select(value => value.ToString()).ToArray();
             var boxOccupants = occupants.Where(o => o.BoxId == box.Id).ToDictionary(o => o.Position);
             // Occupants outside the typed layout still count toward occupancy.
             var occupancy = boxOccupants.Count;
-            bool AdminOnly(Occupant o) => swatches.TryGetValue(o.TypeId, out var swatch) && swatch.AdminOnly;
-            result.Add(new BoxDto(box.Id, box.FreezerId, box.Path.L1, box.Path.L2, box.Path.L3, box.Path.L4, box.Path.L5, box.Slot, box.BoxTypeId, type.Kind, type.Name, box.Scheme, box.Name, occupancy, type.Columns, type.AxisFirst, type.ColumnFirst, type.TotalPositions, type.SlotDescription, levels, Enumerable.Range(0, type.Columns).Select(c => BoxPositionFormatter.ColumnLabel(c, box.Scheme)).ToArray(), Enumerable.Range(0, type.Rows).Select(r => BoxPositionFormatter.RowLabel(r, box.Scheme)).ToArray(), Enumerable.Range(0, type.TotalPositions).Select(p => new BoxCellDto(p, BoxPositionFormatter.Format(p, type, box.Scheme), boxOccupants.TryGetValue(p, out var occ) && !AdminOnly(occ) ? occ.SampleNumber : null, boxOccupants.TryGetValue(p, out var cell) && AdminOnly(cell))).ToArray(),
-                Occupants: boxOccupants.Values.Where(o => isAdmin || o.OwnerId == me || !AdminOnly(o)).Select(o => new CellOccupantDto(o.Id, o.SampleId, o.SampleNumber, o.Name, o.Description, o.Barcode, o.TypeId, o.TypeName, o.Icon,
+            result.Add(new BoxDto(box.Id, box.FreezerId, _locations.GetFreezer(box.FreezerId)?.Name ?? "(unknown)", box.Path.ToString(), box.Slot, box.DisplayName, box.Name,
+                box.BoxTypeId, type.Name, type.Rows, type.Columns, type.Capacity, occupancy, box.Scheme,
+                Enumerable.Range(0, type.Columns).Select(c => BoxPositionFormatter.ColumnLabel(c, box.Scheme)).ToArray(), Enumerable.Range(0, type.Rows).Select(r => BoxPositionFormatter.RowLabel(r, box.Scheme)).ToArray(),
+                _locations.Segments(box.FreezerId, box.Path), favorites.Contains(box.Id), box.Version,
+                Enumerable.Range(0, type.Rows * type.Columns).Select(p => new CellDto(p, p / type.Columns, p % type.Columns, BoxPositionFormatter.Format(p, type.Columns, box.Scheme), !type.IsUsable(p),
+                    boxOccupants.TryGetValue(p, out var o) ? new CellOccupantDto(o.Id, o.SampleId, o.SampleNumber, o.Name, o.Description, o.Barcode, o.TypeId, o.TypeName, o.Icon,
                     o.OwnerId, users.GetValueOrDefault(o.OwnerId) ?? "(unknown)",
                     o.PlacedById, users.GetValueOrDefault(o.PlacedById) ?? "(unknown)", o.PlacedUtc,
-                    o.IsPrivate, isAdmin || (!AdminOnly(o) && canWrite && o.OwnerId == me), isAdmin || (!AdminOnly(o) && canWrite && (o.OwnerId == me || o.PlacedById == me)))).ToList()));
+                    o.IsPrivate, isAdmin || (canWrite && o.OwnerId == me), isAdmin || (canWrite && (o.OwnerId == me || o.PlacedById == me))) : null)).ToList()));
         }
         return result;
     }
