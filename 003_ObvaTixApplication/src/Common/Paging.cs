@@ -4,9 +4,8 @@ namespace ObvaTix.Application.Common;
 /// A requested page, numbered from 1. The Safe values are what queries use: a page below 1 reads
 /// as 1 and the size is forced into 1..<see cref="MaxPageSize"/>.
 /// </summary>
-public sealed record PageRequest(int Page = 1, int PageSize = PageRequest.DefaultPageSize)
+public sealed record PageRequest(int Page, int PageSize)
 {
-    public const int DefaultPageSize = 50;
     public const int MaxPageSize = 200;
 
     public int SafePage => Math.Max(1, Page);

@@ -69,10 +69,15 @@ public sealed partial class ImportService
             await _locations.PrimeAsync(analysis.Rows.Select(r => r.Placement).OfType<PlannedPlacement>().Select(BoxIdOf), ct);
 
             var now = _clock.UtcNow;
+            var fileBarcodes = analysis.Rows.Select(r => r.Barcode).OfType<string>().ToHashSet();
             foreach (var row in analysis.Rows)
             {
+                // An automatic barcode that another row of the file carries (and is not saved yet) is skipped.
+                var barcode = row.Barcode ?? await _sampleService.TakeAutoBarcodeAsync(ct);
+                while (row.Barcode is null && barcode is not null && fileBarcodes.Contains(barcode))
+                    barcode = await _sampleService.TakeAutoBarcodeAsync(ct);
                 var sample = new Sample(await _sampleService.NextSampleNumberAsync(ct), type.Id, job.OwnerId, row.Name, row.Description,
-                    row.Barcode ?? await _sampleService.TakeAutoBarcodeAsync(ct), isPrivate: false);
+                    barcode, isPrivate: false);
                 if (_sampleService.ApplyFields(sample, type, row.Fields, isNew: true) is { } fieldError)
                     throw new DomainException(fieldError.Code, $"Row {row.Row}: {fieldError.Message}");
                 _db.Samples.Add(sample);

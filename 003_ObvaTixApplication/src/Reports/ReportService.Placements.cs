@@ -31,7 +31,7 @@ public sealed partial class ReportService
         var typeIds = byId.Values.Select(s => s.SampleTypeId).Distinct().ToList();
         var types = await _db.SampleTypes.AsNoTracking().Where(t => typeIds.Contains(t.Id)).ToDictionaryAsync(t => t.Id, t => t.Name, ct);
         var fieldNames = filter.IncludeFields
-            ? await _db.SampleFields.AsNoTracking().Where(f => typeIds.Contains(f.SampleTypeId)).ToDictionaryAsync(f => f.Id, f => f.Name, ct)
+            ? await _db.SampleFields.AsNoTracking().Where(f => typeIds.Contains(f.SampleTypeId)).OrderBy(f => f.DisplayOrder).ToDictionaryAsync(f => f.Id, f => f.Name, ct)
             : [];
         var userIds = byId.Values.Select(s => s.OwnerId).Concat(placed.Select(p => p.PlacedById)).Distinct().ToList();
         var users = await _db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id)).ToDictionaryAsync(u => u.Id, u => u.UserName, ct);
@@ -41,7 +41,7 @@ public sealed partial class ReportService
         {
             var at = p is null ? null : _locations.Describe(p.BoxId, p.Position);
             var fields = filter.IncludeFields && Access.CanSeeFields(_currentUser, s.OwnerId, s.IsPrivate)
-                ? s.FieldValues.Where(v => fieldNames.ContainsKey(v.FieldDefinitionId)).ToDictionary(v => fieldNames[v.FieldDefinitionId], v => v.Value)
+                ? fieldNames.Where(f => s.GetFieldValue(f.Key) is not null).ToDictionary(f => f.Value, f => s.GetFieldValue(f.Key)!)
                 : null;
             return new PlacementRowDto(s.Id, s.SampleNumber, s.Name, s.Description, s.Barcode, types.GetValueOrDefault(s.SampleTypeId) ?? "(unknown)",
                 users.GetValueOrDefault(s.OwnerId), p is null ? null : users.GetValueOrDefault(p.PlacedById), p?.PlacedUtc, s.CreatedUtc,

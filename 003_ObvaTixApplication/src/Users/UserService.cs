@@ -164,7 +164,7 @@ public sealed class UserService
         if (PasswordPolicy.Validate(request.NewPassword, user!.UserName, _security) is { } policyError)
             return policyError;
 
-        user.SetPassword(_passwords.Hash(request.NewPassword), mustChangePassword: request.MustChangePassword, at: _clock.UtcNow);
+        user.SetPassword(_passwords.Hash(request.NewPassword), PasswordHashFormat.Identity, mustChangePassword: request.MustChangePassword, at: _clock.UtcNow);
 
         // Never the password itself - only the fact of the reset.
         _audit.Record("user.password_reset", "User", user.Id, $"Password of '{user.UserName}' reset by an administrator.");

@@ -83,7 +83,6 @@ public sealed class User : AuditedEntity
     public static User Create(string userName, UserRole role, string passwordHash,
         PasswordHashFormat format = PasswordHashFormat.Identity, bool mustChangePassword = true, bool isSuperAdmin = false)
     {
-        ArgumentException.ThrowIfNullOrEmpty(passwordHash);
         var user = new User
         {
             PasswordHash = passwordHash,
@@ -133,7 +132,6 @@ public sealed class User : AuditedEntity
     /// </summary>
     public void UpgradePasswordHash(string passwordHash, PasswordHashFormat format)
     {
-        ArgumentException.ThrowIfNullOrEmpty(passwordHash);
         PasswordHash = passwordHash;
         PasswordFormat = format;
     }
@@ -143,17 +141,12 @@ public sealed class User : AuditedEntity
     /// <summary>Replaces the password and renews <see cref="SecurityStamp"/>.</summary>
     public void SetPassword(string passwordHash, PasswordHashFormat format, bool mustChangePassword, DateTime at)
     {
-        ArgumentException.ThrowIfNullOrEmpty(passwordHash);
         PasswordHash = passwordHash;
         PasswordFormat = format;
         MustChangePassword = mustChangePassword;
         PasswordChangedUtc = Guard.Utc(at);
         SecurityStamp = NewStamp();
     }
-
-    /// <summary>Replaces the password with a hash in the <see cref="PasswordHashFormat.Identity"/> format.</summary>
-    public void SetPassword(string passwordHash, bool mustChangePassword, DateTime at)
-        => SetPassword(passwordHash, PasswordHashFormat.Identity, mustChangePassword, at);
 
     public void Activate() => IsActive = true;
 

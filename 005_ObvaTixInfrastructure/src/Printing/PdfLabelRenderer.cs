@@ -146,9 +146,9 @@ public sealed class PdfLabelRenderer : ILabelRenderer
     private static string Escape(string text)
     {
         var builder = new StringBuilder(text.Length);
-        // The ellipsis is mapped to code 0x85, which is the ellipsis in WinAnsiEncoding. It is
-        // then written below as the octal escape \205.
-        foreach (var ch in text.Select(ch => ch == '…' ? '\u0085' : ch))
+        // The ellipsis and the location separator '›' are mapped to their WinAnsiEncoding codes
+        // 0x85 and 0x9B. They are then written below as the octal escapes \205 and \233.
+        foreach (var ch in text.Select(ch => ch switch { '…' => '\u0085', '›' => '\u009B', _ => ch }))
         {
             if (ch == '(' || ch == ')' || ch == '\\') builder.Append('\\').Append(ch);
             else if (ch < 32 || ch > 255) builder.Append('?');

@@ -66,6 +66,11 @@ public sealed partial class SqliteBackupService(
                 // sqlite3_backup copies a consistent snapshot even while other connections write
                 // to the source.
                 source.BackupDatabase(target);
+                // The copy takes the live file's WAL mode; a rollback journal keeps the backup one
+                // self-contained file, which read-only opens later leave no -wal/-shm files beside.
+                await using SqliteCommand journal = target.CreateCommand();
+                journal.CommandText = "PRAGMA journal_mode=DELETE;";
+                await journal.ExecuteNonQueryAsync(ct);
             }
             // Clearing the pools releases any cached connection before the new file is hashed and
             // read again, so every later step works on the finished file.

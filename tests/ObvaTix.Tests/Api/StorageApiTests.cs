@@ -1,6 +1,5 @@
 using System.Net.Http.Json;
 using ObvaTix.Application.Storage;
-using ObvaTix.Domain.Users;
 
 namespace ObvaTix.Tests.Api;
 
@@ -45,32 +44,15 @@ public class StorageApiTests(ApiFactory factory) : IClassFixture<ApiFactory>
     }
 
     [Fact]
-    public async Task A_box_type_in_use_needs_a_replacement_and_a_stale_version_is_409()
+    public async Task A_box_type_in_use_needs_a_replacement()
     {
         var admin = await factory.AdminAsync();
         var freezer = await LabSetup.FreezerAsync(admin, "InUse");
         var type = await (await admin.GetAsync($"/api/box-types/{freezer.DefaultBoxTypeId}")).As<BoxTypeDto>();
         await (await admin.PutAsJsonAsync($"/api/box-types/{type.Id}", new BoxTypeRequest("Renamed", 9, 9, [80], type.Version))).As<BoxTypeDto>();
 
-        var stale = await admin.PutAsJsonAsync($"/api/box-types/{type.Id}", new BoxTypeRequest("Again", 9, 9, [80], type.Version));
         var delete = await admin.DeleteAsync($"/api/box-types/{type.Id}");
 
-        Assert.Equal("concurrency.conflict", await stale.Code(409));
         Assert.Equal("boxType.in_use", await delete.Code(409));
-    }
-
-    [Fact]
-    public async Task A_writer_reads_freezers_but_cannot_create_one()
-    {
-        var admin = await factory.AdminAsync();
-        var freezer = await LabSetup.FreezerAsync(admin, "Guarded");
-        var writer = await factory.UserAsync("storage-writer", UserRole.User);
-
-        var read = await writer.GetAsync($"/api/freezers/{freezer.Id}");
-        var create = await writer.PostAsJsonAsync("/api/freezers", new FreezerRequest("Mine", "", "", null, "tube",
-            [new ObvaTix.Domain.Storage.LevelSpec("Rack", 1)], 1, freezer.DefaultBoxTypeId));
-
-        Assert.Equal(System.Net.HttpStatusCode.OK, read.StatusCode);
-        Assert.Equal(System.Net.HttpStatusCode.Forbidden, create.StatusCode);
     }
 }

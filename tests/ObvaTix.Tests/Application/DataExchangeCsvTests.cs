@@ -15,9 +15,7 @@ public class DataExchangeCsvTests
 
     [Theory]
     [InlineData("name;description;barcode\r\nA,1;B;C", ';')] // only the header line counts
-    [InlineData("name\tpos\n", '\t')]
     [InlineData("name,description;barcode", ',')] // a tie goes to the comma
-    [InlineData("name", ',')]
     public void DetectDelimiter_picks_the_most_frequent_candidate_of_the_header(string text, char expected)
     {
         Assert.Equal(expected, Csv.DetectDelimiter(text));

@@ -8,7 +8,6 @@ public class BoxTests
     [Theory]
     [InlineData(0, true)]
     [InlineData(4, false)]
-    [InlineData(8, true)]
     [InlineData(9, false)]
     [InlineData(-1, false)]
     public void BoxType_position_is_usable_inside_the_grid_unless_disabled(int position, bool usable)

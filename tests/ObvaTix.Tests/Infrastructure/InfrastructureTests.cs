@@ -84,6 +84,7 @@ public sealed class InfrastructureTests : IAsyncLifetime
         Assert.Contains(await backups.ListAsync(CancellationToken.None), b => b.FileName == backup.FileName);
         var path = Path.Combine(_services.GetRequiredService<AppPaths>().BackupDirectory, backup.FileName);
         Assert.True((await backups.ValidateFileAsync(path, CancellationToken.None)).IsValid);
+        Assert.False(File.Exists(path + "-wal"));
 
         await using (var db = Context())
         {

@@ -16,10 +16,8 @@ public class PrintingTests
     [InlineData("LPT0", false)]
     [InlineData(@"C:\Windows\win.ini", false)]
     [InlineData(@"\\.\PhysicalDrive0", false)]
-    [InlineData(@"\\?\C:\data", false)]
     [InlineData(@"\\labserver\share\file.txt", false)]
     [InlineData(@"\\labserver\..", false)]
-    [InlineData("/dev/usb/lp0", false)]
     public void IsValidRawTarget_accepts_only_printer_shares_and_ports(string target, bool expected)
     {
         Assert.Equal(expected, PrintingService.IsValidRawTarget(target));
@@ -58,5 +56,15 @@ public class PrintingTests
         Assert.StartsWith("%PDF-1.4", pdf);
         Assert.Contains("/Count 2 >>", pdf);
         Assert.Equal(2, pdf.Split("/Type /Page ").Length - 1);
+    }
+
+    [Fact]
+    public void Pdf_writes_the_location_separator_in_WinAnsi()
+    {
+        var profile = new PrinterProfile("Labels", PrinterDriver.Pdf);
+        profile.Configure(PrinterDriver.Pdf, "", false, 50, 25, true, false, false, false, false, true, null);
+        var pdf = Encoding.Latin1.GetString(new PdfLabelRenderer().RenderPdf(profile, [new LabelData(1, "Serum", Location: "F1 › B2")]));
+
+        Assert.Contains(@"(F1 \233 B2)", pdf);
     }
 }

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using ObvaTix.Api.Http;
 using ObvaTix.Api.Security;
-using ObvaTix.Application.Common;
 using ObvaTix.Application.Maintenance;
 using ObvaTix.Infrastructure.Persistence;
 

@@ -26,8 +26,8 @@ public static class ResultHttp
             : result.Error!.ToHttp();
 
     /// <summary>The stream as a download named <paramref name="fileName"/>, or the error.</summary>
-    public static IResult ToHttp(this Result<Stream> result, string fileName, string contentType = "application/octet-stream")
-        => result.IsSuccess ? Results.File(result.Value!, contentType, fileName) : result.Error!.ToHttp();
+    public static IResult ToHttp(this Result<Stream> result, string fileName)
+        => result.IsSuccess ? Results.File(result.Value!, "application/octet-stream", fileName) : result.Error!.ToHttp();
 
     public static IResult ToHttp(this Error error)
         => Body(error.Kind, error.Code, error.Message, error.Details);
