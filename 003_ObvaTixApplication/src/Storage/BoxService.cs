@@ -125,7 +125,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
         if (request.Version is { } version) _db.ExpectVersion(box, version);
 
         var before = new { box.Name, box.BoxTypeId, box.Scheme };
-        box.Rename(request.Name);
+        if (request.Name is not null) box.Rename(request.Name);
         if (request.Scheme is { } scheme) box.ChangeScheme(scheme);
         if (request.BoxTypeId is { } typeId && typeId != box.BoxTypeId)
         {

@@ -47,7 +47,13 @@ public sealed class ObvaTixDbContext(DbContextOptions<ObvaTixDbContext> options,
         => Database.BeginTransactionAsync(cancellationToken);
 
     public void ExpectVersion<TEntity>(TEntity entity, long expectedVersion) where TEntity : class
-        => Entry(entity).Property("Version").OriginalValue = expectedVersion;
+    {
+        var version = Entry(entity).Property("Version");
+        version.OriginalValue = expectedVersion;
+        // Marked modified, so the row is compared and its version raised even when only its
+        // child rows change.
+        version.IsModified = true;
+    }
 
     public void DiscardChanges() => ChangeTracker.Clear();
 

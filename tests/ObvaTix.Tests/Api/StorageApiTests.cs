@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using ObvaTix.Application.Storage;
+using ObvaTix.Domain.Storage;
 
 namespace ObvaTix.Tests.Api;
 
@@ -54,5 +55,33 @@ public class StorageApiTests(ApiFactory factory) : IClassFixture<ApiFactory>
         var delete = await admin.DeleteAsync($"/api/box-types/{type.Id}");
 
         Assert.Equal("boxType.in_use", await delete.Code(409));
+    }
+
+    [Fact]
+    public async Task A_stale_edit_that_changes_only_the_levels_is_409()
+    {
+        var admin = await factory.AdminAsync();
+        var freezer = await LabSetup.FreezerAsync(admin, "Stale");
+        FreezerRequest Edit(int racks) => new(freezer.Name, "", "Lab", -80m, "tube",
+            [new LevelSpec("Rack", racks), new LevelSpec("Shelf", 3)], 5, freezer.DefaultBoxTypeId, Version: 1);
+
+        var first = await (await admin.PutAsJsonAsync($"/api/freezers/{freezer.Id}", Edit(6))).As<FreezerSaveResultDto>();
+        var stale = await admin.PutAsJsonAsync($"/api/freezers/{freezer.Id}", Edit(4));
+
+        Assert.Equal(2, first.Freezer.Version);
+        Assert.Equal("concurrency.conflict", await stale.Code(409));
+    }
+
+    [Fact]
+    public async Task A_box_type_change_keeps_the_box_name()
+    {
+        var admin = await factory.AdminAsync();
+        var box = await LabSetup.BoxAsync(admin, (await LabSetup.FreezerAsync(admin, "Retype")).Id, "1.1", 1);
+        var other = await (await admin.PostAsJsonAsync("/api/box-types", new BoxTypeRequest("Retype 10x10", 10, 10, []))).As<BoxTypeDto>();
+        await (await admin.PutAsJsonAsync($"/api/boxes/{box.Id}", new UpdateBoxRequest("Kept", null, null))).As<BoxDto>();
+
+        var changed = await (await admin.PutAsJsonAsync($"/api/boxes/{box.Id}", new UpdateBoxRequest(null, other.Id, null))).As<BoxDto>();
+
+        Assert.Equal(("Kept", other.Id), (changed.Name, changed.BoxTypeId));
     }
 }
