@@ -92,4 +92,21 @@ public class SampleApiTests(ApiFactory factory) : IClassFixture<ApiFactory>
         Assert.Equal(HttpStatusCode.OK, (await guest.GetAsync($"/api/samples/{sample.Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await guest.PostAsJsonAsync("/api/samples", new CreateSampleRequest(type.Id, "Guest's"))).StatusCode);
     }
+
+    [Fact]
+    public async Task A_ticket_adds_its_studies_to_the_catalogue_and_a_study_in_use_is_kept()
+    {
+        var admin = await factory.AdminAsync();
+        var type = await LabSetup.SampleTypeAsync(admin, "Studied");
+        var used = await (await admin.PostAsJsonAsync("/api/studies", new StudyRequest("cat-a", "Catalogue A"))).As<StudyDto>();
+        var spare = await (await admin.PostAsJsonAsync("/api/studies", new StudyRequest("cat-b", "Catalogue B"))).As<StudyDto>();
+        await (await admin.PostAsJsonAsync("/api/samples", new CreateSampleRequest(type.Id, "Ticketed",
+            Ticket: new TicketDataDto("P-1", "", null, "", null, Studies: ["cat-a", "cat-new"])))).As<SampleDetailDto>();
+
+        var catalogue = await (await admin.GetAsync("/api/studies")).As<List<StudyDto>>();
+
+        Assert.Equal([("CAT-A", 1), ("CAT-B", 0), ("CAT-NEW", 1)], catalogue.Where(s => s.Code.StartsWith("CAT-")).Select(s => (s.Code, s.SampleCount)));
+        Assert.Equal("study.in_use", await (await admin.DeleteAsync($"/api/studies/{used.Id}")).Code(409));
+        Assert.Equal(HttpStatusCode.NoContent, (await admin.DeleteAsync($"/api/studies/{spare.Id}")).StatusCode);
+    }
 }

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using ObvaTix.Application.Common;
+using ObvaTix.Application.Samples;
 using ObvaTix.Application.Users;
 using ObvaTix.Domain.Users;
 
@@ -50,5 +51,24 @@ public class UserApiTests(ApiFactory factory) : IClassFixture<ApiFactory>
         }
 
         Assert.Equal(HttpStatusCode.Unauthorized, (await factory.SignInAsync("clumsy", Password)).Response.StatusCode);
+    }
+
+    [Fact]
+    public async Task Deleting_a_user_needs_the_exact_name_and_hands_the_samples_on()
+    {
+        var admin = await factory.AdminAsync();
+        var leaver = await (await admin.PostAsJsonAsync("/api/users", new CreateUserRequest("leaver", Password, UserRole.User))).As<UserDto>();
+        var heir = await (await admin.PostAsJsonAsync("/api/users", new CreateUserRequest("heir", Password, UserRole.User))).As<UserDto>();
+        var type = await LabSetup.SampleTypeAsync(admin, "Inherited");
+        var sample = await (await admin.PostAsJsonAsync("/api/samples", new CreateSampleRequest(type.Id, "Left", OwnerId: leaver.Id))).As<SampleDetailDto>();
+        HttpRequestMessage Delete(string confirmation) => new(HttpMethod.Delete, $"/api/users/{leaver.Id}")
+            { Content = JsonContent.Create(new DeleteUserRequest(heir.Id, confirmation)) };
+
+        var mismatch = await admin.SendAsync(Delete("Leaver"));
+        var deleted = await (await admin.SendAsync(Delete("leaver"))).As<TransferResultDto>();
+
+        Assert.Equal("confirmation.mismatch", await mismatch.Code(422));
+        Assert.Equal(1, deleted.SamplesTransferred);
+        Assert.Equal(heir.Id, (await (await admin.GetAsync($"/api/samples/{sample.Id}")).As<SampleDetailDto>()).OwnerId);
     }
 }
