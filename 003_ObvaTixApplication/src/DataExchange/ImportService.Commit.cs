@@ -13,7 +13,7 @@ public sealed partial class ImportService
     /// Commits a validated job in one transaction: the staged file is analysed again and, when no row
     /// has an error, every row becomes a sample of the job's owner (numbered, barcoded and filled as
     /// one created by hand), missing boxes are created and the positions taken, each with its
-    /// movement. A file that no longer validates leaves the job as it was with the new report; a
+    /// movement. A file that no longer validates leaves the job Invalid with the new report; a
     /// failure while writing keeps nothing and marks the job failed. The staged file is removed once
     /// the job is committed or failed.
     /// </summary>

@@ -151,9 +151,9 @@ public sealed partial class ReportService
 
         foreach (var r in report.Rows)
         {
-            // Every row gets exactly five level columns. Shallower paths are padded with nulls,
-            // and any levels beyond the fifth are not exported.
-            var levels = Enumerable.Range(0, 5).Select(i => i < r.Levels.Count ? r.Levels[i] : null);
+            // Every row gets exactly five level columns. Shallower paths and rows without levels are
+            // padded with nulls, and any levels beyond the fifth are not exported.
+            var levels = Enumerable.Range(0, 5).Select(i => r.Levels?.ElementAtOrDefault(i));
 
             csv.Row([
                 r.SampleNumber.ToString(CultureInfo.InvariantCulture), r.SampleName, r.Description, r.Barcode, r.SampleType, r.Owner, r.PlacedBy,

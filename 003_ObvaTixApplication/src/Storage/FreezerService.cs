@@ -318,13 +318,13 @@ public sealed class FreezerService
             return Error.NotFound("freezer", freezerId);
         }
 
-        StoragePath path = StoragePath.Parse(request.Path);
+        bool parsed = StoragePath.TryParse(request.Path, out StoragePath path);
         List<StorageConfigurationOverride> overrides = await this.db.StorageOverrides.Where(o => o.FreezerId == freezerId).ToListAsync(ct);
         FreezerLayout before = freezer.CreateLayout(overrides);
 
-        // The root cannot carry an override. The path must exist in the layout as it stands, with
-        // current overrides applied.
-        if (path.IsRoot || !before.Contains(path)) {
+        // The root cannot carry an override. The path must parse and exist in the layout as it
+        // stands, with current overrides applied.
+        if (!parsed || path.IsRoot || !before.Contains(path)) {
             return Error.Validation("path.invalid", "The node does not exist in this freezer.");
         }
 

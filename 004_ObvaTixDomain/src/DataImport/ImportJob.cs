@@ -86,12 +86,17 @@ public sealed class ImportJob : AuditedEntity
     }
 
     /// <summary>
-    /// Leaves Status unchanged, so a lower error count does not make an Invalid job committable.
+    /// A report with errors makes a Validated job Invalid; a lower error count never makes an
+    /// Invalid job committable.
     /// </summary>
     public void ReplaceReport(string reportJson, int errorCount)
     {
         ErrorsJson = reportJson;
         ErrorCount = errorCount;
+        if (errorCount > 0 && Status == ImportJobStatus.Validated)
+        {
+            Status = ImportJobStatus.Invalid;
+        }
     }
 
     /// <summary>

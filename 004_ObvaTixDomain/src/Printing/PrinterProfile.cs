@@ -74,8 +74,13 @@ public sealed class PrinterProfile : AuditedEntity
             throw new DomainException("label.size", "Label size must be between 10x5 and 300x300 mm.");
         }
 
-        // Fields are assigned before the raw template check below, so a throw at line 88 leaves
-        // the profile already updated.
+        // A whitespace-only template counts as missing for raw command profiles; the check comes
+        // before any field is changed.
+        if (driver == PrinterDriver.RawCommands && string.IsNullOrWhiteSpace(rawTemplate))
+        {
+            throw new DomainException("rawTemplate.required", "Raw command profiles need a template.");
+        }
+
         Driver = driver;
         Target = Guard.OptionalText(target, nameof(target), Limits.PrinterTargetMax);
         AutoPrintOnCreate = autoPrintOnCreate;
@@ -88,13 +93,6 @@ public sealed class PrinterProfile : AuditedEntity
         IncludeSampleType = includeSampleType;
         IncludeLocation = includeLocation;
         RawTemplate = Guard.OptionalText(rawTemplate, nameof(rawTemplate), Limits.RawTemplateMax);
-
-        // Checked after trimming, so a whitespace-only template counts as missing for raw command
-        // profiles.
-        if (driver == PrinterDriver.RawCommands && RawTemplate is null)
-        {
-            throw new DomainException("rawTemplate.required", "Raw command profiles need a template.");
-        }
     }
 
     /// <summary>

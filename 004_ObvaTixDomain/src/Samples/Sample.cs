@@ -181,6 +181,7 @@ public sealed class Sample : AuditedEntity
     /// </summary>
     public void ImportFieldValue(Guid fieldDefinitionId, string? value, Guid userId, DateTime utcNow)
     {
+        EnsureNotDeleted();
         // Skips type normalization and the type check, keeping only a trim and a cut at 4000
         // characters, the limit TryNormalize also enforces.
         var trimmed = value?.Trim();

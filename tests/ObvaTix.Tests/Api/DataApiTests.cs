@@ -55,6 +55,20 @@ public class DataApiTests(ApiFactory factory) : IClassFixture<ApiFactory>
     }
 
     [Fact]
+    public async Task A_staged_file_that_no_longer_validates_makes_the_job_invalid()
+    {
+        var (admin, type, _) = await SetupAsync("Stale");
+        var job = await (await admin.PostAsync("/api/imports", Upload("name,barcode\nS-1,STALE-1\n", "stale.csv", type.Id))).As<ImportJobDto>();
+        await (await admin.PostAsJsonAsync("/api/samples", new CreateSampleRequest(type.Id, "Taken", Barcode: "STALE-1"))).As<SampleDetailDto>();
+
+        var stale = await admin.PostAsync($"/api/imports/{job.Id}/commit", null);
+        var after = await (await admin.GetAsync($"/api/imports/{job.Id}")).As<ImportJobDto>();
+
+        Assert.Equal("import.stale", await stale.Code(409));
+        Assert.Equal((ImportJobStatus.Invalid, 1), (after.Status, after.ErrorCount));
+    }
+
+    [Fact]
     public async Task Samples_are_exported_as_csv()
     {
         var (admin, type, _) = await SetupAsync("Export");

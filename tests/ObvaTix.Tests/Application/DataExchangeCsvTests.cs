@@ -1,4 +1,6 @@
+using System.Text;
 using ObvaTix.Application.DataExchange;
+using ObvaTix.Application.Reports;
 
 namespace ObvaTix.Tests.Application;
 
@@ -19,5 +21,15 @@ public class DataExchangeCsvTests
     public void DetectDelimiter_picks_the_most_frequent_candidate_of_the_header(string text, char expected)
     {
         Assert.Equal(expected, Csv.DetectDelimiter(text));
+    }
+
+    [Fact]
+    public void A_report_row_without_levels_exports_empty_level_cells()
+    {
+        var row = new PlacementRowDto(Guid.NewGuid(), 7, "Loose", null, null, "Serum", "admin", null, null, new DateTime(2024, 3, 5), null, null, null, null, "Out of storage", null);
+
+        var csv = Encoding.UTF8.GetString(ReportService.ToCsv(new TabularReportDto("Samples", 1, [row])).Content);
+
+        Assert.EndsWith("\"7\",\"Loose\",,,\"Serum\",\"admin\",,,\"2024-03-05 00:00\",,,,,,,,,\"Out of storage\"\r\n", csv);
     }
 }
