@@ -14,7 +14,7 @@ public static class Access
         => user.IsAuthenticated && (user.IsSuperAdmin || user.Role == UserRole.Admin);
 
     /// <summary>True for User and Admin; a guest only reads.</summary>
-    private static bool CanWrite(ICurrentUser user)
+    public static bool CanWrite(ICurrentUser user)
         => user.IsAuthenticated && (user.IsSuperAdmin || user.Role >= UserRole.User);
 
     public static Error? RequireAdmin(ICurrentUser user)

@@ -91,7 +91,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
         var me = _currentUser.UserId;
         var users = await _db.Users.AsNoTracking().Where(u => userIds.Contains(u.Id)).Select(u => new { u.Id, u.UserName }).ToDictionaryAsync(u => u.Id, u => u.UserName, ct);
         var isAdmin = Access.IsAdmin(_currentUser);
-        var canWrite = Access.RequireWrite(_currentUser) is null;
+        var canWrite = Access.CanWrite(_currentUser);
         // Freezer names and breadcrumbs come from the resolver; favourites are the caller's own.
         await _locations.PrimeFreezersAsync(boxes.Select(b => b.FreezerId), ct);
         var favorites = (await _db.Favorites.AsNoTracking().Where(f => f.UserId == me).Select(f => f.BoxId).ToListAsync(ct)).ToHashSet();

@@ -1,6 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using ObvaTix.Application.Abstractions;
-using ObvaTix.Domain.Users;
+using ObvaTix.Application.Common;
 
 namespace ObvaTix.Api.Security;
 
@@ -13,8 +13,8 @@ public static class AccessPolicies
     public static void Add(AuthorizationOptions options)
     {
         options.AddPolicy(Policies.Reader, Gate(_ => true));
-        options.AddPolicy(Policies.Writer, Gate(u => u.Role >= UserRole.User));
-        options.AddPolicy(Policies.Admin, Gate(u => u.Role == UserRole.Admin));
+        options.AddPolicy(Policies.Writer, Gate(Access.CanWrite));
+        options.AddPolicy(Policies.Admin, Gate(Access.IsAdmin));
         options.AddPolicy(Policies.SuperAdmin, Gate(_ => false));
     }
 
