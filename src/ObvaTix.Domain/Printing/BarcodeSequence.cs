@@ -41,7 +41,7 @@ public sealed class BarcodeSequence : AuditedEntity
 
     public void Configure(string? prefix, long nextValue, int padding, bool autoAssign)
     {
-        Prefix = Guard.OptionalText(prefix, nameof(prefix), 16);
+        Prefix = Guard.OptionalText(prefix, nameof(prefix), Limits.BarcodePrefixMax);
         if (nextValue < 0)
         {
             throw new DomainException("nextValue.invalid", "The next barcode value cannot be negative.");

@@ -96,9 +96,9 @@ public sealed class Sample : AuditedEntity
         // Each mutator checks for deletion first, so a soft-deleted sample can no longer be
         // changed through these methods.
         EnsureNotDeleted();
-        Name = Guard.RequiredText(name, nameof(name), 128);
-        Description = Guard.OptionalText(description, nameof(description), 1024);
-        Barcode = Guard.OptionalText(barcode, nameof(barcode), 64);
+        Name = Guard.RequiredText(name, nameof(name), Limits.SampleNameMax);
+        Description = Guard.OptionalText(description, nameof(description), Limits.SampleDescriptionMax);
+        Barcode = Guard.OptionalText(barcode, nameof(barcode), Limits.BarcodeMax);
         IsPrivate = isPrivate;
     }
 
@@ -110,13 +110,13 @@ public sealed class Sample : AuditedEntity
         EnsureNotDeleted();
         // An empty patient number falls back to the one carried by the current barcode, so the
         // barcode must be set before the ticket is updated.
-        PatientNumber = Guard.OptionalText(patientNumber, nameof(patientNumber), 16)
+        PatientNumber = Guard.OptionalText(patientNumber, nameof(patientNumber), Limits.PatientNumberMax)
             ?? PatientNumberFromBarcode(Barcode);
-        PatientDocument = Guard.OptionalText(document, "patientDocument", 32);
+        PatientDocument = Guard.OptionalText(document, "patientDocument", Limits.PatientDocumentMax);
         PatientBirthDate = birthDate;
-        ReferringHospital = Guard.OptionalText(referringHospital, nameof(referringHospital), 128);
+        ReferringHospital = Guard.OptionalText(referringHospital, nameof(referringHospital), Limits.ReferringHospitalMax);
         ReceptionDate = receptionDate;
-        Sector = Guard.OptionalText(sector, nameof(sector), 64);
+        Sector = Guard.OptionalText(sector, nameof(sector), Limits.SectorMax);
         // Null studies count as none; blank codes are dropped, and duplicates are removed only
         // after normalization, so "hbsag" and " HBsAg " collapse to one code.
         var codes = (studies ?? [])
@@ -127,7 +127,7 @@ public sealed class Sample : AuditedEntity
         var joined = codes.Count == 0 ? null : string.Join(';', codes);
         // The length limit applies to the joined text, separators included; an empty list stores
         // null instead of "".
-        StudyCodes = joined is null || joined.Length <= 1024
+        StudyCodes = joined is null || joined.Length <= Limits.StudyCodesMax
             ? joined
             : throw new DomainException("studies.too_long", "Too many studies for one sample.");
     }
@@ -148,7 +148,7 @@ public sealed class Sample : AuditedEntity
     public void AssignBarcode(string barcode)
     {
         EnsureNotDeleted();
-        Barcode = Guard.RequiredText(barcode, nameof(barcode), 64);
+        Barcode = Guard.RequiredText(barcode, nameof(barcode), Limits.BarcodeMax);
     }
 
     /// <summary>Transfers ownership to another lab user (affects visibility scoping).</summary>
@@ -185,9 +185,9 @@ public sealed class Sample : AuditedEntity
         // Skips type normalization and the type check, keeping only a trim and a cut at 4000
         // characters, the limit TryNormalize also enforces.
         var trimmed = value?.Trim();
-        if (trimmed is { Length: > 4000 })
+        if (trimmed is { Length: > Limits.FieldValueMax })
         {
-            trimmed = trimmed[..4000];
+            trimmed = trimmed[..Limits.FieldValueMax];
         }
         StoreValue(fieldDefinitionId, string.IsNullOrEmpty(trimmed) ? null : trimmed, userId, utcNow);
     }

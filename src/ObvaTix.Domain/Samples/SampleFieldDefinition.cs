@@ -44,7 +44,7 @@ public enum FieldType
 public sealed class SampleFieldDefinition : Entity
 {
     /// <summary>Maximum number of options a List/Choice/Radio field may have.</summary>
-    public const int MaxOptions = 200;
+    public const int MaxOptions = Limits.FieldOptionsMaxCount;
 
     /// <summary>
     /// Not readonly because Update replaces the whole list.
@@ -100,7 +100,7 @@ public sealed class SampleFieldDefinition : Entity
         {
             throw new DomainException("fieldType.invalid", "Unknown field type.");
         }
-        Name = Guard.RequiredText(name, nameof(name), 64);
+        Name = Guard.RequiredText(name, nameof(name), Limits.FieldNameMax);
         FieldType = type;
 
         // Options are compared with ordinal, case-sensitive rules, so "Pos" and "pos" are two
@@ -112,7 +112,7 @@ public sealed class SampleFieldDefinition : Entity
             .ToList();
         // ';' is forbidden because List values are stored joined with ';'.
         if (normalizedOptions.Count > MaxOptions
-            || normalizedOptions.Any(o => o.Length > 128 || o.Contains(';')))
+            || normalizedOptions.Any(o => o.Length > Limits.FieldOptionMax || o.Contains(';')))
         {
             throw new DomainException("options.invalid",
                 $"At most {MaxOptions} options of up to 128 characters, without ';'.");
@@ -163,7 +163,7 @@ public sealed class SampleFieldDefinition : Entity
             // is cleared.
             return true;
         }
-        if (value.Length > 4000)
+        if (value.Length > Limits.FieldValueMax)
         {
             error = "value must be at most 4000 characters.";
             return false;

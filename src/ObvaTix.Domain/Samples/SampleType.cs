@@ -56,10 +56,10 @@ public sealed class SampleType : AuditedEntity
 
     public void Update(string name, string? description, string icon)
     {
-        Name = Guard.RequiredText(name, nameof(name), 64);
-        Description = Guard.OptionalText(description, nameof(description), 256);
+        Name = Guard.RequiredText(name, nameof(name), Limits.SampleTypeNameMax);
+        Description = Guard.OptionalText(description, nameof(description), Limits.SampleTypeDescriptionMax);
         // A missing icon falls back to "vial" rather than staying empty.
-        Icon = Guard.OptionalText(icon, nameof(icon), 64) ?? "vial";
+        Icon = Guard.OptionalText(icon, nameof(icon), Limits.IconMax) ?? "vial";
     }
 
     /// <summary>
@@ -106,7 +106,7 @@ public sealed class SampleType : AuditedEntity
         string? defaultValue, bool isRequired, bool isActive)
     {
         var field = GetField(fieldId);
-        var normalizedName = Guard.RequiredText(name, nameof(name), 64);
+        var normalizedName = Guard.RequiredText(name, nameof(name), Limits.FieldNameMax);
         // Names are compared case-insensitively, and the field's own id is excluded so it can keep
         // or re-case its name.
         EnsureUniqueName(normalizedName, exceptId: fieldId);

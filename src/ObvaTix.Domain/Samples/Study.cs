@@ -29,7 +29,7 @@ public sealed class Study : AuditedEntity
     {
         // The name falls back to the normalized code when none is given.
         Code = NormalizeCode(code);
-        Name = Guard.OptionalText(name, nameof(name), 128) ?? Code;
+        Name = Guard.OptionalText(name, nameof(name), Limits.StudyNameMax) ?? Code;
     }
 
     /// <summary>Trims and uppercases a code into its canonical form; throws on an empty one.</summary>
@@ -37,7 +37,7 @@ public sealed class Study : AuditedEntity
     {
         // Uppercases with the invariant culture so codes compare the same everywhere; this is the
         // form Sample stores.
-        var normalized = Guard.RequiredText(code, nameof(code), 32).ToUpperInvariant();
+        var normalized = Guard.RequiredText(code, nameof(code), Limits.StudyCodeMax).ToUpperInvariant();
         // ';' is rejected because a sample's study codes are joined with it.
         if (normalized.Contains(';'))
         {

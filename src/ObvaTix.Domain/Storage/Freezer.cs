@@ -117,9 +117,9 @@ public sealed class Freezer : AuditedEntity
         Guid defaultBoxTypeId,
         CoordinateScheme defaultScheme)
     {
-        Name = Guard.RequiredText(name, nameof(name), 64);
-        Description = Guard.OptionalText(description, nameof(description), 256);
-        Location = Guard.OptionalText(location, nameof(location), 128);
+        Name = Guard.RequiredText(name, nameof(name), Limits.FreezerNameMax);
+        Description = Guard.OptionalText(description, nameof(description), Limits.FreezerDescriptionMax);
+        Location = Guard.OptionalText(location, nameof(location), Limits.FreezerLocationMax);
         // A null temperature matches neither pattern and passes through as "not set"; the bounds
         // are inclusive, so -273.15 and 100 are accepted.
         if (temperatureCelsius is < -273.15m or > 100m)
@@ -128,7 +128,7 @@ public sealed class Freezer : AuditedEntity
         }
 
         TemperatureCelsius = temperatureCelsius;
-        ContainerKind = Guard.OptionalText(containerKind, nameof(containerKind), 32);
+        ContainerKind = Guard.OptionalText(containerKind, nameof(containerKind), Limits.ContainerKindMax);
         // An empty Guid is rejected, so every freezer names a default box type.
         DefaultBoxTypeId = Guard.NotEmpty(defaultBoxTypeId, nameof(defaultBoxTypeId));
         // Enum.IsDefined catches integers cast to CoordinateScheme that have no named member.
@@ -146,7 +146,7 @@ public sealed class Freezer : AuditedEntity
     public void Reconfigure(IReadOnlyList<LevelSpec> levels, int boxesPerNode)
     {
         ArgumentNullException.ThrowIfNull(levels);
-        if (levels.Count is < 1 or > 5)
+        if (levels.Count is < 1 or > Limits.MaxStorageLevels)
         {
             throw new DomainException("levels.count", "A freezer must have between 1 and 5 levels.");
         }
@@ -158,13 +158,13 @@ public sealed class Freezer : AuditedEntity
         var newLevels = new List<StorageLevelDefinition>();
         for (var i = 0; i < levels.Count; i++)
         {
-            var name = Guard.RequiredText(levels[i].Name, "levels.name", 32);
+            var name = Guard.RequiredText(levels[i].Name, "levels.name", Limits.LevelNameMax);
             if (!seen.Add(name))
             {
                 throw new DomainException("levels.duplicate_name", "All level names of a freezer must be different.");
             }
 
-            var count = Guard.InRange(levels[i].Count, "levels.count", 1, 999);
+            var count = Guard.InRange(levels[i].Count, "levels.count", 1, Limits.MaxChildrenPerNode);
             // Depth is the 1-based position in the input list, so the first spec is the outermost
             // level.
             newLevels.Add(new StorageLevelDefinition(Id, i + 1, name, count));
@@ -172,7 +172,7 @@ public sealed class Freezer : AuditedEntity
 
         // Checked before the merge below for the same reason: a failure here leaves the existing
         // levels unchanged.
-        BoxesPerNode = Guard.InRange(boxesPerNode, nameof(boxesPerNode), 1, 999);
+        BoxesPerNode = Guard.InRange(boxesPerNode, nameof(boxesPerNode), 1, Limits.MaxChildrenPerNode);
         for (var i = 0; i < newLevels.Count; i++)
         {
             // Existing definitions at the same depth are updated rather than replaced, keeping

@@ -27,7 +27,7 @@ public sealed class FreezerLayout
     public FreezerLayout(IReadOnlyList<int> levelCounts, int boxesPerNode, IEnumerable<(StoragePath node, int childCount)> exceptions)
     {
         ArgumentNullException.ThrowIfNull(levelCounts);
-        if (levelCounts.Count is < 1 or > 5)
+        if (levelCounts.Count is < 1 or > Limits.MaxStorageLevels)
         {
             throw new DomainException("levels.count", "A freezer must have between 1 and 5 levels.");
         }

@@ -72,7 +72,7 @@ public sealed class StorageConfigurationOverride : AuditedEntity
     /// </summary>
     public void SetChildCount(int childCount)
     {
-        ChildCount = Guard.InRange(childCount, nameof(childCount), 1, 999);
+        ChildCount = Guard.InRange(childCount, nameof(childCount), 1, Limits.MaxChildrenPerNode);
     }
 
     /// <summary>

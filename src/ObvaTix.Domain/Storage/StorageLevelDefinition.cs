@@ -37,7 +37,7 @@ public sealed class StorageLevelDefinition
     }
 
     /// <summary>
-    /// Inputs are validated by Freezer.Reconfigure, the only caller shown.
+    /// Inputs are validated by Freezer.Reconfigure, the only caller.
     /// </summary>
     internal void Update(string name, int count)
     {

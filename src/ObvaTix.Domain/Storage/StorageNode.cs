@@ -73,7 +73,7 @@ public sealed class StorageNode : AuditedEntity
     /// </summary>
     public void Relabel(string label)
     {
-        Label = Guard.RequiredText(label, nameof(label), 32);
+        Label = Guard.RequiredText(label, nameof(label), Limits.NodeLabelMax);
     }
 
     /// <summary>

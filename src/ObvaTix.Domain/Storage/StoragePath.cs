@@ -54,14 +54,14 @@ public readonly struct StoragePath : IEquatable<StoragePath>
     public static StoragePath Of(params int[] indices)
     {
         ArgumentNullException.ThrowIfNull(indices);
-        if (indices.Length > 5)
+        if (indices.Length > Limits.MaxStorageLevels)
         {
             throw new DomainException("path.too_deep", "A storage path has at most 5 levels.");
         }
 
         foreach (var index in indices)
         {
-            if (index is < 1 or > 999)
+            if (index is < 1 or > Limits.MaxChildrenPerNode)
             {
                 throw new DomainException("path.invalid_index", "Storage path indices must be between 1 and 999.");
             }
@@ -120,7 +120,7 @@ public readonly struct StoragePath : IEquatable<StoragePath>
         // Entries are trimmed, so " 1 . 2 " is accepted; an empty segment as in "1..2" fails to
         // parse and returns false.
         var parts = text.Split('.', StringSplitOptions.TrimEntries);
-        if (parts.Length > 5)
+        if (parts.Length > Limits.MaxStorageLevels)
         {
             return false;
         }
@@ -131,7 +131,7 @@ public readonly struct StoragePath : IEquatable<StoragePath>
             // NumberStyles.None rejects signs, spaces and thousands separators, leaving plain
             // digits only.
             if (!int.TryParse(parts[i], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var value)
-                || value is < 1 or > 999)
+                || value is < 1 or > Limits.MaxChildrenPerNode)
             {
                 return false;
             }
