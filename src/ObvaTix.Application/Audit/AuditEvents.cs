@@ -29,7 +29,7 @@ public sealed record AuditQuery(
     bool? Succeeded = null,
     string? Search = null);
 
-/// <summary>Reads the application audit trail. Administrators only (§14).</summary>
+/// <summary>Reads the application audit trail. Administrators only.</summary>
 public sealed class AuditQueryService
 {
     private readonly IObvaTixDbContext db;

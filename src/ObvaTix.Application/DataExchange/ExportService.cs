@@ -2,6 +2,7 @@ using System.Globalization;
 using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
 using ObvaTix.Application.Storage;
+using ObvaTix.Domain.Common;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
 using ObvaTix.Domain.Users;
@@ -113,7 +114,7 @@ public sealed class ExportService
             return [.. Enumerable.Repeat<string?>(null, ImportService.PositionColumns.Count)];
         List<string?> cells = [freezer.Name];
         // Exactly five path levels are written; levels deeper than the box path are left empty.
-        for (int level = 1; level <= 5; level++)
+        for (int level = 1; level <= Limits.MaxStorageLevels; level++)
             cells.Add(level <= box.Path.Depth ? box.Path[level].ToString(CultureInfo.InvariantCulture) : null);
         cells.Add(box.Slot.ToString(CultureInfo.InvariantCulture));
         // An explicit scheme wins; otherwise the box's own scheme formats the well.

@@ -95,7 +95,7 @@ public sealed partial class ImportService
             var levels = new int[freezer.LevelCount];
             for (var depth = 1; depth <= levels.Length; depth++)
             {
-                if (!int.TryParse(Cell(record, $"level {depth}"), NumberStyles.None, CultureInfo.InvariantCulture, out levels[depth - 1]) || levels[depth - 1] is < 1 or > 999)
+                if (!int.TryParse(Cell(record, $"level {depth}"), NumberStyles.None, CultureInfo.InvariantCulture, out levels[depth - 1]) || levels[depth - 1] is < 1 or > Limits.MaxChildrenPerNode)
                     return Fail($"level {depth}", $"Level {depth} must be a number from 1 to 999 in freezer '{freezer.Name}'.");
             }
 

@@ -239,7 +239,7 @@ public sealed class MaintenanceService(
                           .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion
                       ?? typeof(MaintenanceService).Assembly.GetName().Version?.ToString() ?? "0.0.0";
 
-        var info = new SystemInfoDto(
+        return new SystemInfoDto(
             ApplicationVersion: version,
             Environment: environment,
             DatabaseProvider: provider,
@@ -251,6 +251,5 @@ public sealed class MaintenanceService(
             Placements: await db.SamplePlacements.CountAsync(ct),
             AuditEvents: await db.AuditEvents.CountAsync(ct),
             ServerTimeUtc: clock.UtcNow);
-        return info;
     }
 }

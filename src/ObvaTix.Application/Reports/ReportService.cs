@@ -6,6 +6,7 @@ using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
 using ObvaTix.Application.DataExchange;
 using ObvaTix.Application.Storage;
+using ObvaTix.Domain.Common;
 using ObvaTix.Domain.DataImport;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
@@ -153,7 +154,7 @@ public sealed partial class ReportService
         {
             // Every row gets exactly five level columns. Shallower paths and rows without levels are
             // padded with nulls, and any levels beyond the fifth are not exported.
-            var levels = Enumerable.Range(0, 5).Select(i => r.Levels?.ElementAtOrDefault(i));
+            var levels = Enumerable.Range(0, Limits.MaxStorageLevels).Select(i => r.Levels?.ElementAtOrDefault(i));
 
             csv.Row([
                 r.SampleNumber.ToString(CultureInfo.InvariantCulture), r.SampleName, r.Description, r.Barcode, r.SampleType, r.Owner, r.PlacedBy,
@@ -212,10 +213,10 @@ public sealed partial class ReportService
             alerts.Add(new AlertDto("error", "integrity.deleted_sample_placed", $"{onDeleted} position(s) belong to deleted samples.", null, null, onDeleted));
 
         var staleImports = await _db.ImportJobs.AsNoTracking()
-            .Where(j => (int)j.Status == (int)ImportJobStatus.Validated && j.CreatedUtc < _clock.UtcNow.AddDays(-1))
+            .Where(j => j.Status == ImportJobStatus.Validated && j.CreatedUtc < _clock.UtcNow.AddDays(-1))
             .CountAsync(ct);
 
-        if (staleImports > 0 && ObvaTix.Application.Common.Access.IsAdmin(_currentUser))
+        if (staleImports > 0 && Access.IsAdmin(_currentUser))
             alerts.Add(new AlertDto("info", "imports.pending", $"{staleImports} validated import(s) are waiting for confirmation.", null, null, staleImports));
 
         return alerts;

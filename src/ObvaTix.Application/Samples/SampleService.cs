@@ -2,6 +2,7 @@ using System.Globalization;
 using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
 using ObvaTix.Domain.Common;
+using ObvaTix.Domain.Printing;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
 using ObvaTix.Application.Storage;
@@ -203,8 +204,8 @@ public sealed class SampleService
             if (!Access.IsAdmin(_currentUser))
                 return Error.Forbidden("Only administrators can create samples on behalf of another user.");
             // Inactive or unknown users cannot receive samples.
-            var owner = await _db.Users.AnyAsync(u => u.Id == requestedOwner && u.IsActive, ct);
-            if (!owner)
+            var ownerIsActive = await _db.Users.AnyAsync(u => u.Id == requestedOwner && u.IsActive, ct);
+            if (!ownerIsActive)
                 return Error.Validation("ownerId.invalid", "The owner must be an active user.");
             ownerId = requestedOwner;
         }
@@ -495,8 +496,8 @@ public sealed class SampleService
         // An empty name becomes the source name plus "_Copy". The result is cut to 128 characters,
         // so a 126-character source name yields a name ending in "_C".
         var name = string.IsNullOrWhiteSpace(request.Name) ? source.Name + "_Copy" : request.Name.Trim();
-        if (name.Length > 128)
-            name = name[..128];
+        if (name.Length > Limits.SampleNameMax)
+            name = name[..Limits.SampleNameMax];
 
         await using var tx = await _db.BeginTransactionAsync(ct);
 
@@ -684,12 +685,12 @@ public sealed class SampleService
 
         return samples.Select(s =>
         {
-            var owned = bySample.GetValueOrDefault(s.Id); // null when the sample has no placement
-            var first = owned?.FirstOrDefault();
+            var samplePlacements = bySample.GetValueOrDefault(s.Id); // null when the sample has no placement
+            var first = samplePlacements?.FirstOrDefault();
             types.TryGetValue(s.SampleTypeId, out var type);
             return new SampleSummaryDto(s.Id, s.SampleNumber, s.Name, s.Description, s.Barcode, s.SampleTypeId, type?.Name ?? "(unknown)", type?.Icon,
                 s.OwnerId, owners.GetValueOrDefault(s.OwnerId) ?? "(unknown)", s.IsPrivate, s.IsDeleted, s.CreatedUtc,
-                owned?.Count ?? 0, first is null ? null : _locations.Describe(first.BoxId, first.Position),
+                samplePlacements?.Count ?? 0, first is null ? null : _locations.Describe(first.BoxId, first.Position),
                 Access.CanSeeFields(_currentUser, s.OwnerId, s.IsPrivate) ? ToTicket(s) : null);
         }).ToList();
     }
@@ -853,7 +854,7 @@ public sealed class SampleService
     /// </summary>
     internal async Task<string?> TakeAutoBarcodeAsync(CancellationToken ct)
     {
-        var sequence = await _db.BarcodeSequences.FirstOrDefaultAsync(s => s.Name == "default", ct);
+        var sequence = await _db.BarcodeSequences.FirstOrDefaultAsync(s => s.Name == BarcodeSequence.DefaultName, ct);
         if (sequence is null || !sequence.AutoAssign)
             return null;
 

@@ -25,8 +25,7 @@ public sealed class SampleTypeService
     {
         // Ordering is by name only, so archived and active types are interleaved when both are
         // included.
-        var query = _db.SampleTypes.AsNoTracking().Include(t => t.Fields);
-        var types = await query
+        var types = await _db.SampleTypes.AsNoTracking().Include(t => t.Fields)
             .Where(t => includeArchived || !t.IsArchived)
             .OrderBy(t => t.Name)
             .ToListAsync(ct);

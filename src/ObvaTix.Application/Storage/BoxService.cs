@@ -1,5 +1,6 @@
 using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
+using ObvaTix.Domain.Common;
 using ObvaTix.Domain.Samples;
 using ObvaTix.Domain.Storage;
 using ObvaTix.Domain.Users;
@@ -33,12 +34,12 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
     internal async Task<Result<Box>> EnsureBoxAsync(Guid freezerId, string? pathText, int slot, CancellationToken ct)
     {
         if (!_currentUser.IsAuthenticated)
-            return (Error)Error.Forbidden("You are not allowed to perform this operation.");
+            return Error.Forbidden("You are not allowed to perform this operation.");
         // Boxes are created only inside a real freezer and only at one of its box
         // positions. The defaults come from THAT freezer's own configuration.
         var freezer = await _db.Freezers.Include(f => f.Levels).FirstOrDefaultAsync(f => f.Id == freezerId, ct);
         if (freezer is null)
-            return (Error)Error.NotFound("freezer", freezerId);
+            return Error.NotFound("freezer", freezerId);
         if (!StoragePath.TryParse(pathText, out var path))
             return Error.Validation("path.invalid", "Storage path must look like '1.2.3'.");
 
@@ -75,7 +76,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
     {
         var box = await _db.Boxes.AsNoTracking().FirstOrDefaultAsync(b => b.Id == boxId, ct);
         if (box is null)
-            return (Error)Error.NotFound("box", boxId);
+            return Error.NotFound("box", boxId);
         return (await BuildAsync(new[] { box }, ct))[0];
     }
 
@@ -121,7 +122,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
         if (access is not null) return access;
 
         var box = await _db.Boxes.FirstOrDefaultAsync(b => b.Id == boxId, ct);
-        if (box is null) return (Error)Error.NotFound("box", boxId);
+        if (box is null) return Error.NotFound("box", boxId);
         if (request.Version is { } version) _db.ExpectVersion(box, version);
 
         var before = new { box.Name, box.BoxTypeId, box.Scheme };
@@ -131,7 +132,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
         {
             var type = await _db.BoxTypes.FirstOrDefaultAsync(t => t.Id == typeId, ct);
             if (type is null)
-                return (Error)Error.NotFound("boxType", typeId);
+                return Error.NotFound("boxType", typeId);
             var currentType = await _db.BoxTypes.AsNoTracking().FirstAsync(t => t.Id == box.BoxTypeId, ct);
             var occupied = await _db.SamplePlacements.Where(p => p.BoxId == boxId).Select(p => p.Position).ToListAsync(ct);
             if (occupied.Count > 0 && currentType.Columns != type.Columns)
@@ -149,7 +150,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
         if (access is not null) return access;
         var box = await _db.Boxes.FirstOrDefaultAsync(b => b.Id == boxId, ct);
         if (box is null)
-            return (Error)Error.NotFound("box", boxId);
+            return Error.NotFound("box", boxId);
         if (await _db.SamplePlacements.AnyAsync(p => p.BoxId == boxId, ct))
             return Error.Conflict("box.not_empty", "Remove or move the samples before deleting this box.");
         await _db.Favorites.Where(f => f.BoxId == boxId).ExecuteDeleteAsync(ct);
@@ -173,15 +174,15 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
     {
         var box = await _db.Boxes.AsNoTracking().FirstOrDefaultAsync(b => b.Id == request.BoxId, ct);
         if (box is null)
-            return (Error)Error.NotFound("box", request.BoxId);
+            return Error.NotFound("box", request.BoxId);
 
         var exists = await _db.Favorites.AnyAsync(f => f.UserId == _currentUser.UserId && f.BoxId == request.BoxId, ct);
         if (exists)
-            return (Error)Error.Conflict("favorite.duplicate", "This box is already in your favorites.");
+            return Error.Conflict("favorite.duplicate", "This box is already in your favorites.");
 
         await _locations.PrimeAsync(new[] { box.Id }, ct);
         var name = string.IsNullOrWhiteSpace(request.Name) ? _locations.DescribeBox(box) : request.Name;
-        if (name.Length > 64) name = name[..64];
+        if (name.Length > Limits.FavoriteNameMax) name = name[..Limits.FavoriteNameMax];
         var favorite = new Favorite(_currentUser.UserId, box.Id, name, _clock.UtcNow);
         _db.Favorites.Add(favorite);
         await _db.SaveChangesAsync(ct);
@@ -192,7 +193,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
     {
         var favorite = await _db.Favorites.FirstOrDefaultAsync(f => f.Id == id && f.UserId == _currentUser.UserId, ct);
         if (favorite is null)
-            return (Error)Error.NotFound("favorite", id);
+            return Error.NotFound("favorite", id);
 
         favorite.Rename(request.Name);
         await _db.SaveChangesAsync(ct);
@@ -205,7 +206,7 @@ public sealed class BoxService(IObvaTixDbContext db, ICurrentUser currentUser, I
     {
         var favorite = await _db.Favorites.FirstOrDefaultAsync(f => f.Id == id && f.UserId == _currentUser.UserId, ct);
         if (favorite is null)
-            return (Error)Error.NotFound("favorite", id);
+            return Error.NotFound("favorite", id);
 
         _db.Favorites.Remove(favorite);
         await _db.SaveChangesAsync(ct);

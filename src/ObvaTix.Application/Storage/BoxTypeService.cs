@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ObvaTix.Application.Storage;
 
-/// <summary>Box-type geometry management (spec §5.19). Editing geometry never re-homes stored samples (§4.5),
+/// <summary>Box-type geometry management. Editing geometry never re-homes stored samples,
 /// and a shrink that would strand a sample is rejected outright (Conflict), never migrated.</summary>
 public sealed class BoxTypeService
 {
@@ -48,7 +48,7 @@ public sealed class BoxTypeService
         var t = await _db.BoxTypes.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id, ct);
         if (t is null) return Error.NotFound("boxType", id);
         var boxCount = await _db.Boxes.CountAsync(b => b.BoxTypeId == id, ct);
-        var freezerCount = await _db.Freezers.CountAsync(f => f.DefaultBoxTypeId == id, ct); // §5.19
+        var freezerCount = await _db.Freezers.CountAsync(f => f.DefaultBoxTypeId == id, ct);
         return ToDto(t, boxCount, freezerCount);
     }
 
@@ -101,7 +101,7 @@ public sealed class BoxTypeService
     }
 
     /// <summary>Deletes a box type no Box or Freezer uses. When some still do, the caller must pick a compatible
-    /// replacement (spec §5.19): every affected Box and Freezer.DefaultBoxTypeId is re-pointed, and only then is the
+    /// replacement: every affected Box and Freezer.DefaultBoxTypeId is re-pointed, and only then is the
     /// type itself removed — never by cascade. A replacement whose geometry cannot hold the stored samples is
     /// rejected (Conflict).</summary>
     public async Task<Result> DeleteAsync(Guid id, DeleteBoxTypeRequest request, CancellationToken ct)

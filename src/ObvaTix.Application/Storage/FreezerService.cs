@@ -295,7 +295,7 @@ public sealed class FreezerService
             // the deepest level counts boxes. Example: with levels Shelf and Rack, an override at
             // level 1 reads "Rack(s)", one at level 2 reads "box(es)".
             string childWording = o.Level < levels.Count ? levels[o.Level].Name + "(s)" : "box(es)";
-            string host = string.Join(" › ", this.locations.Segments(freezerId, o.NodePath).Select(s => s.Label));
+            string host = string.Join(LocationResolver.Separator, this.locations.Segments(freezerId, o.NodePath).Select(s => s.Label));
             return new OverrideDto(o.Id, o.NodePath.ToString(), o.Level, o.ChildCount,
                 layout.DefaultChildCount(o.Level), $"{host} contains {o.ChildCount} {childWording}");
         }
@@ -454,11 +454,11 @@ public sealed class FreezerService
                 string? label = this.locations.CustomLabel(freezerId, childPath);
                 // Sums occupied positions of all boxes under the child, via the grouped occupancy
                 // map. Boxes without placements add 0.
-                int vacancies = boxes.Where(b => childPath.IsPrefixOf(b.Path)).Sum(b => occupancy.GetValueOrDefault(b.Id));
+                int occupiedPositions = boxes.Where(b => childPath.IsPrefixOf(b.Path)).Sum(b => occupancy.GetValueOrDefault(b.Id));
                 // A custom label wins. Otherwise the wording of the next level plus the child
                 // number, e.g. "Rack 3".
                 children.Add(new NodeChildDto(child, childPath.ToString(), label ?? $"{levelWording} {child.ToString(CultureInfo.InvariantCulture)}",
-                    label, layout.ChildCount(childPath), layout.TryGetException(childPath, out _), layout.BoxSlotsUnder(childPath), vacancies));
+                    label, layout.ChildCount(childPath), layout.TryGetException(childPath, out _), layout.BoxSlotsUnder(childPath), occupiedPositions));
             }
         } else {
             // ToDictionary throws on a duplicate key, so this relies on at most one box per slot
@@ -754,20 +754,20 @@ public sealed class FreezerService
             List<Box> occupiable = allBoxes.Where(b => b.FreezerId == f.Id && layout.IsValidBoxSlot(b.Path, b.Slot)).ToList();
             // A default type that cannot be found counts as capacity 0.
             int capacityOfOne = types.TryGetValue(f.DefaultBoxTypeId, out BoxType? boxType) ? boxType.Capacity : 0;
-            int occupiedSlots = occupiable.Sum(b => types.TryGetValue(b.BoxTypeId, out BoxType? type) ? type.Capacity : 0);
+            int placedBoxCapacity = occupiable.Sum(b => types.TryGetValue(b.BoxTypeId, out BoxType? type) ? type.Capacity : 0);
             // Example: 10 box slots, 3 placed boxes of total capacity 100, default capacity 81
             // gives (10 - 3) * 81 + 100 = 667 positions.
-            long vacancies = (slots - occupiable.Count) * capacityOfOne + occupiedSlots;
+            long positionCapacity = (slots - occupiable.Count) * capacityOfOne + placedBoxCapacity;
             int occupiedPositions = occupancy.TryGetValue(f.Id, out var stats) ? stats.Positions : 0;
 
             // Percentage to 2 decimals. Example: 50 occupied of 667 gives 7.5. A total of 0 yields
             // 0 instead of dividing by zero.
-            FreezerStatsDto stats2 = new(slots, occupiable.Count, vacancies, occupiedPositions, stats?.Samples ?? 0,
-                vacancies == 0 ? 0 : Math.Round(occupiedPositions * 100d / vacancies, 2));
+            FreezerStatsDto freezerStats = new(slots, occupiable.Count, positionCapacity, occupiedPositions, stats?.Samples ?? 0,
+                positionCapacity == 0 ? 0 : Math.Round(occupiedPositions * 100d / positionCapacity, 2));
 
             result.Add(new FreezerDto(f.Id, f.DisplayNumber, f.Name, f.Description, f.Location, f.TemperatureCelsius, f.ContainerKind,
                 f.OrderedLevels.Select(l => new LevelDto(l.Depth, l.Name, l.Count)).ToList(),
-                f.BoxesPerNode, f.DefaultBoxTypeId, boxType?.Name, f.DefaultScheme, stats2,
+                f.BoxesPerNode, f.DefaultBoxTypeId, boxType?.Name, f.DefaultScheme, freezerStats,
                 allOverrides.Count(o => o.FreezerId == f.Id), f.CreatedUtc, f.UpdatedUtc, f.Version));
         }
 

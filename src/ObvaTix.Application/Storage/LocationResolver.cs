@@ -34,9 +34,7 @@ public sealed class LocationResolver
         // bounded, so 2,000 boxes take three round trips.
         foreach (var batch in missing.Chunk(900))
         {
-            var ids = batch.ToArray();
-
-            var boxes = await _db.Boxes.AsNoTracking().Where(b => ids.Contains(b.Id))
+            var boxes = await _db.Boxes.AsNoTracking().Where(b => batch.Contains(b.Id))
                 .ToListAsync(ct);
             foreach (var b in boxes) _boxes[b.Id] = b;
 

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using ObvaTix.Application.Abstractions;
 using ObvaTix.Application.Common;
+using ObvaTix.Domain.Common;
 using ObvaTix.Domain.Users;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -50,7 +51,7 @@ public sealed class AuthService
         var invalid = Error.Unauthorized("auth.invalid_credentials", "Usuario o contraseña incorrectos.");
 
         if (string.IsNullOrWhiteSpace(request.UserName) || string.IsNullOrEmpty(request.Password)
-            || request.Password.Length > 256)
+            || request.Password.Length > Limits.PasswordMax)
         {
             return invalid;
         }

@@ -1,4 +1,5 @@
 using ObvaTix.Application.Common;
+using ObvaTix.Domain.Common;
 
 namespace ObvaTix.Application.Users;
 
@@ -16,7 +17,7 @@ public static class PasswordPolicy
                 $"The password must be at least {options.PasswordMinLength} characters long.");
         }
 
-        if (password.Length > 256)
+        if (password.Length > Limits.PasswordMax)
         {
             return Error.Validation("password.too_long", "The password is too long.");
         }

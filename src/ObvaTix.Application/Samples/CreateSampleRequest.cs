@@ -1,7 +1,6 @@
 using System.Text.Json;
 using ObvaTix.Domain.Audit;
 using Microsoft.EntityFrameworkCore;
-using SecurityTickets = ObvaTix.Application.Samples;
 
 namespace ObvaTix.Application.Samples;
 
@@ -19,4 +18,4 @@ public sealed record CreateSampleRequest(
     Guid? BoxId = null,
     IReadOnlyList<int>? Positions = null,
     Guid? OwnerId = null,
-    SecurityTickets.TicketDataDto? Ticket = null);
+    TicketDataDto? Ticket = null);

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using SecurityTickets = ObvaTix.Application.Samples;
 
 namespace ObvaTix.Application.Samples;
 
@@ -30,4 +29,4 @@ public sealed record SampleDetailDto(
     string CreatedByName,
     DateTime UpdatedUtc,
     long Version,
-    SecurityTickets.TicketDataDto Ticket);
+    TicketDataDto Ticket);
