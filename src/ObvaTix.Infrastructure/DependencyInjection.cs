@@ -53,8 +53,8 @@ public static class DependencyInjection
         services.AddScoped<IAuditLog, AuditLog>();
         services.AddSingleton<ObvaTix.Application.Maintenance.IBackupService, SqliteBackupService>();
 
-        services.Configure<ObvaTix.Infrastructure.Printing.PrintingOptions>(
-            configuration.GetSection("ObvaTix:Printing"));
+        services.Configure<PrintingOptions>(
+            configuration.GetSection(PrintingOptions.SectionName));
         services.AddSingleton<ILabelRenderer, PdfLabelRenderer>();
         services.AddSingleton<IRawPrinterTransport, RawPrinterTransport>();
 

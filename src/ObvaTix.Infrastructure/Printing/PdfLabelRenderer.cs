@@ -89,8 +89,8 @@ public sealed class PdfLabelRenderer : ILabelRenderer
                 var x = margin + 10 * scale;
                 // Bar height is capped at 45% of the label height, so a mostly empty label does
                 // not get very tall bars.
-                var barcodeTop = Math.Min(barcodeHeight, height * 0.45);
-                var barcodeBottom = y - barcodeTop;
+                var barHeight = Math.Min(barcodeHeight, height * 0.45);
+                var barcodeBottom = y - barHeight;
                 content.Append("0 g\n");
                 for (var index = 0; index < modules.Count; index++)
                 {
@@ -99,7 +99,7 @@ public sealed class PdfLabelRenderer : ILabelRenderer
                     // move x forward.
                     if (index % 2 == 0)
                     {
-                        content.Append(CultureInfo.InvariantCulture, $"{F(x)} {F(barcodeBottom)} {F(barWidth)} {F(barcodeTop)} re f\n");
+                        content.Append(CultureInfo.InvariantCulture, $"{F(x)} {F(barcodeBottom)} {F(barWidth)} {F(barHeight)} re f\n");
                     }
                     x += barWidth;
                 }

@@ -423,10 +423,10 @@ public sealed partial class SqliteBackupService(
         {
             await connection.OpenAsync(ct);
 
-            await using (SqliteCommand quick = connection.CreateCommand())
+            await using (SqliteCommand integrity = connection.CreateCommand())
             {
-                quick.CommandText = "PRAGMA integrity_check;";
-                await using SqliteDataReader reader = await quick.ExecuteReaderAsync(ct);
+                integrity.CommandText = "PRAGMA integrity_check;";
+                await using SqliteDataReader reader = await integrity.ExecuteReaderAsync(ct);
                 while (await reader.ReadAsync(ct))
                 {
                     lines.Add("integrity_check: " + reader.GetString(0));
